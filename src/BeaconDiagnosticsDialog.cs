@@ -126,16 +126,15 @@ namespace TorneVex
 
         internal async Task RefreshAsync()
         {
-            var address = UtilityServices.BeaconAddress(beacon.Url);
             // Index 0, 1, 2 maps to 1, 6, 24 hours; with no selection (-1) this falls back to one
             // hour.
             int hours = new[] { 1, 6, 24 }[Math.Max(0, window.SelectedIndex)];
-            var client = new BeaconManagementClient(address);
-            var result = load == null
-                ? await client.GetDiagnosticsAsync(UtilityServices.BeaconToken(beacon),
-                    hours, lifetime.Token)
-                : await load(hours, lifetime.Token);
-            ApplyReport(result);
+            if (load != null) { ApplyReport(await load(hours, lifetime.Token)); return; }
+            using var client = new BeaconManagementClient(beacon);
+            var current = await client.SendAsync(new { action = "status" }, lifetime.Token);
+            BeaconDiagnosticsReport.EnsureSupported(current);
+            firmware = BeaconDiagnosticsReport.Text(current, "firmware");
+            ApplyReport(await client.SendAsync(new { action = "diagnostics", hours }, lifetime.Token));
         }
 
         internal void ApplyReport(JsonElement result)

@@ -84,7 +84,7 @@ internal sealed class BeaconManagementClient : IDisposable
         finally { CryptographicOperations.ZeroMemory(rawCode); CryptographicOperations.ZeroMemory(material); CryptographicOperations.ZeroMemory(key); }
     }
 
-    internal async Task<JsonElement> SendAsync(object message, CancellationToken cancellation, byte[]? pairingKey = null)
+    internal async Task<JsonElement> SendAsync(object message, CancellationToken cancellation = default, byte[]? pairingKey = null)
     {
         if (credential is null) throw new InvalidOperationException("Pair this Companion with the Beacon first.");
         var challenge = await PostAsync("/challenge", new { clientId = credential.ClientId }, cancellation);
@@ -143,9 +143,9 @@ internal sealed class BeaconManagementClient : IDisposable
             }
             throw new InvalidOperationException("A pairing window is active or temporarily locked. Wait for its ten-minute expiry and retry. Existing paired PCs remain authorized.");
         }
-        // Server errors keep their status code, so callers can tell a restart apart from an
+        // Server errors throw HttpRequestException, so callers can tell a restart apart from an
         // authorization failure.
-        if ((int)reply.StatusCode >= 500) throw new HttpRequestException("Beacon services are restarting or temporarily unavailable.", null, reply.StatusCode);
+        if ((int)reply.StatusCode >= 500) throw new HttpRequestException("Beacon services are restarting or temporarily unavailable.");
         if (!reply.IsSuccessStatusCode) throw new InvalidOperationException("Beacon authorization failed or expired. Pairing is required for this PC.");
         using var doc = JsonDocument.Parse(await reply.Content.ReadAsStringAsync(cancellation)); return doc.RootElement.Clone();
     }

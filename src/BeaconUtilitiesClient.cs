@@ -214,7 +214,7 @@ internal static class BeaconUtilitiesClient
         using var document = JsonDocument.Parse(
             await reply.Content.ReadAsStringAsync(cancellation));
         // Rate limiting here must not look successful.
-        if (reply.StatusCode == System.Net.HttpStatusCode.TooManyRequests)
+        if (reply.StatusCode == (System.Net.HttpStatusCode)429)
         {
             // A missing or non-integer value gives 30. Otherwise the value is clamped to 1–30, so
             // 120 gives 30 and 0 gives 1.

@@ -201,7 +201,7 @@ namespace TorneVex
                             // set before the heartbeat compares addresses.
                             await RegisterDeviceAsync();
                             await StartDeviceHeartbeatAsync();
-                            await LoadAvailableDisplaysAsync();
+                            await RefreshDisplayAssignmentsAsync(true);
                             // A setup problem only warns on a manual, non-test connect; the
                             // connection itself is kept.
                             if (!automatic && !firstRunTest && !setup.Ready)
@@ -258,6 +258,13 @@ namespace TorneVex
             if (!connected && automatic && reconnectEnabled)
             {
                 ScheduleReconnect();
+            }
+
+            // New Beacons are offered once the attempt has ended, so the modal offer does not hold
+            // up heartbeat handling.
+            if (connected)
+            {
+                await OfferNewBeaconsAsync();
             }
 
             return connected;
@@ -450,7 +457,7 @@ namespace TorneVex
             if (server.Connected && ++heartbeatsSinceDisplayRefresh >= 1)
             {
                 heartbeatsSinceDisplayRefresh = 0;
-                await LoadAvailableDisplaysAsync(false);
+                await RefreshDisplayAssignmentsAsync(false);
             }
         }
 
@@ -1090,7 +1097,7 @@ namespace TorneVex
                     ? "Open Selected Live View"
                     : "Open Selected Display";
             // The monitor window needs a connection and is unavailable to the Display role.
-            trayOpenMonitorItem.Enabled = server.Connected && operatingRole != CompanionOperatingRole.Display;
+            trayOpenMonitorItem.Enabled = server.Connected && operatingRole != CompanionRole.DisplayPc;
         }
 
         private void RestoreFromTray()
@@ -1119,7 +1126,7 @@ namespace TorneVex
         {
             // Reloaded before the dialog so it works from current data, and again after creation
             // to show the new display.
-            await LoadAvailableDisplaysAsync(true);
+            await RefreshDisplayAssignmentsAsync(true);
 
             using DisplayAssignmentDialog dialog =
                 new DisplayAssignmentDialog(
@@ -1145,7 +1152,7 @@ namespace TorneVex
                 return;
             }
 
-            await LoadAvailableDisplaysAsync(true);
+            await RefreshDisplayAssignmentsAsync(true);
         }
 
         /// <summary>

@@ -60,21 +60,23 @@ public partial class MainForm : Form
             Text = "Use this PC’s saved installation reporting key",
             Checked = !meetSummary.HasKey && File.Exists(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "PelneNo Companion", "beacon-history.bin")),
         };
-        var key = new TextBox { Left = 18, Top = 246, Width = 505, UseSystemPasswordChar = true, MaxLength = 68, PlaceholderText = meetSummary.HasKey ? "Leave blank to keep the saved installation key" : "Installation reporting key", Enabled = !reuse.Checked };
+        var key = new TextBox { Left = 18, Top = 246, Width = 505, UseSystemPasswordChar = true, MaxLength = 68, Enabled = !reuse.Checked };
         // Once a key is saved, reuse is locked. A blank key box then keeps the saved key.
         reuse.Enabled = !meetSummary.HasKey;
         reuse.CheckedChanged += (_, _) => key.Enabled = !reuse.Checked;
         label("Included competitions: " + string.Join(", ", meetSummary.Meets.Select(m => m.Name)), 282, 38);
         label(meetSummary.Status, 325, 45);
         var send = new Button { Text = "Send now", Left = 18, Top = 376, Width = 100, Enabled = meetSummary.Enabled };
+        // A send succeeded when the sharer reports the delivered days.
+        async Task<bool> sendNow() { await meetSummary.SendNowAsync(); return meetSummary.Status.EndsWith("Next check in 10 minutes.", StringComparison.Ordinal); }
         send.Click += async (_, _) =>
         {
             // Send reflects the saved state, not the unsaved checkbox. Turning sharing off here
             // only points the user to Save, and with sharing off and nothing enabled it reports
             // success without sending.
-            if (share.Checked && !meetSummary.Sharing()) MessageBox.Show(this, "Import and select a competition in the Meet Summary menu first.", "Meet Summary", MessageBoxButtons.OK, MessageBoxIcon.Information);
+            if (share.Checked && !(meetSummary.Enabled && meetSummary.Meets.Count > 0)) MessageBox.Show(this, "Import and select a competition in the Meet Summary menu first.", "Meet Summary", MessageBoxButtons.OK, MessageBoxIcon.Information);
             else if (!share.Checked && meetSummary.Enabled) MessageBox.Show(this, "Choose Save with sharing off to stop sending and clear this PC's installation key.", "Meet Summary", MessageBoxButtons.OK, MessageBoxIcon.Information);
-            else if (!share.Checked || (await meetSummary.RunNowAsync()).ok) MessageBox.Show(this, "Meet Summary report sent.", "Meet Summary", MessageBoxButtons.OK, MessageBoxIcon.Information);
+            else if (!share.Checked || await sendNow()) MessageBox.Show(this, "Meet Summary report sent.", "Meet Summary", MessageBoxButtons.OK, MessageBoxIcon.Information);
             else MessageBox.Show(this, meetSummary.Status, "Meet Summary", MessageBoxButtons.OK, MessageBoxIcon.Warning);
         };
         dialog.Controls.Add(send);
@@ -86,7 +88,7 @@ public partial class MainForm : Form
             {
                 // Disable runs only when sharing is currently on. The dialog closes either way
                 // before the confirmation appears.
-                if (meetSummary.Enabled) await meetSummary.Disable();
+                if (meetSummary.Enabled) meetSummary.Configure(false, "", null);
                 dialog.Close();
                 MessageBox.Show(this, "Meet Summary sharing is off. This PC's installation key was cleared.", "Meet Summary", MessageBoxButtons.OK, MessageBoxIcon.Information);
                 return;
@@ -95,8 +97,11 @@ public partial class MainForm : Form
             try
             {
                 // "is \"Men\" or \"Both\"" binds tighter than &&, so a disabled program box or any
-                // other choice sends "Women".
-                await meetSummary.Enable(item.MeetId, item.Name, program.Enabled && program.SelectedItem is "Men" or "Both" ? (string)program.SelectedItem : "Women", start.Value.Date, key.Text, reuse.Checked);
+                // other choice sends "women". The zone is stored as its IANA id when the Windows id
+                // converts.
+                meetSummary.Configure(true, reuse.Checked ? MeetSummarySharing.ReadSavedInstallationKey() : key.Text.Trim(), new SummaryMeet(item.MeetId, item.MeetName,
+                    (program.Enabled && program.SelectedItem is "Men" or "Both" ? (string)program.SelectedItem : "Women").ToLowerInvariant(), DateOnly.FromDateTime(start.Value.Date),
+                    TimeZoneConverter.TZConvert.TryWindowsToIana(TimeZoneInfo.Local.Id, out string? zone) ? zone : TimeZoneInfo.Local.Id));
                 dialog.Close();
                 MessageBox.Show(this, "Meet Summary sharing is on. This PC heartbeats while its ProScore server is online.", "Meet Summary", MessageBoxButtons.OK, MessageBoxIcon.Information);
             }
@@ -138,7 +143,7 @@ public partial class MainForm : Form
                 if (release.Version <= CompanionRelease.Normalize(Application.ProductVersion))
                     MessageBox.Show(this, $"Companion {Application.ProductVersion.Split('-')[0]} is up to date.\r\nLatest published version: {release.Label}.", "Companion Updates", MessageBoxButtons.OK, MessageBoxIcon.Information);
                 else if (MessageBox.Show(this, $"Companion {release.Label} is available.\r\nInstalled: {Application.ProductVersion.Split('-')[0]}\r\n\r\n{release.Notes}\r\n\r\nOpen the download in your browser?", "Companion Update Available", MessageBoxButtons.YesNo, MessageBoxIcon.Information, MessageBoxDefaultButton.Button1) == DialogResult.Yes)
-                    Process.Start(new ProcessStartInfo(release.Url) { UseShellExecute = true });
+                    OpenInDefaultBrowser(release.Url);
             }
             catch (Exception ex) when (ex is HttpRequestException or OperationCanceledException or IOException or JsonException or InvalidOperationException or UriFormatException or KeyNotFoundException or InvalidDataException or System.ComponentModel.Win32Exception)
             {

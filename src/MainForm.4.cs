@@ -94,10 +94,10 @@ d
                 _ => -1
             };
 
-            // Start date comes from the shared meet first, then from the catalog date if it parses
-            // as yyyy-MM-dd, otherwise today.
+            // Start date comes from the shared meet first, then from the catalog's UTC start if it
+            // parses (its local date), otherwise today.
             start.Value = existing?.Start.ToDateTime(TimeOnly.MinValue) ??
-                (DateOnly.TryParseExact(selected?.StartDate, "yyyy-MM-dd", out DateOnly s) ? s.ToDateTime(TimeOnly.MinValue) : DateTime.Today);
+                (DateTime.TryParse(selected?.StartDateUtc, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.AssumeUniversal, out DateTime s) ? s.Date : DateTime.Today);
 
             // A meet that is already shared keeps its stored program and start date, so both
             // fields are locked; a new one is editable.
@@ -153,7 +153,7 @@ d
 
                         // The IANA zone name is stored when the Windows id converts; otherwise the
                         // Windows id is kept.
-                        if (TimeZoneInfo.TryConvertWindowsIdToIanaId(timeZone, out string? zone))
+                        if (TimeZoneConverter.TZConvert.TryWindowsToIana(timeZone, out string? zone))
                             timeZone = zone;
 
                         meet = new SummaryMeet(

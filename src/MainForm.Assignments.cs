@@ -63,7 +63,7 @@ public partial class MainForm
         // its newer revision.
         if (result?.Conflict == true)
         {
-            await LoadAvailableDisplaysAsync(false);
+            await RefreshDisplayAssignmentsAsync(false);
             MessageBox.Show(
                 this,
                 "Another Companion changed this display while the editor was open. The latest shared selection has been loaded; open Meet Selection and try again.",
@@ -78,7 +78,7 @@ public partial class MainForm
         }
         // Refreshes the local revision; without this, the next save from this editor would send a
         // stale expectedRevision and conflict.
-        await LoadAvailableDisplaysAsync(false);
+        await RefreshDisplayAssignmentsAsync(false);
         UpdateStatus("Meet and session selection saved for " + display
                                                              + ". Other Companion instances will update automatically.");
     }
@@ -531,7 +531,7 @@ public partial class MainForm
                 session.CompanionAvailable,
                 session.LiveViewAvailable,
                 string.Equals(session.HostType, "beacon", StringComparison.OrdinalIgnoreCase));
-            await LoadAvailableDisplaysAsync(false);
+            await RefreshDisplayAssignmentsAsync(false);
             return;
         }
         // The server reports that this device already holds the session, so an existing window is
@@ -539,7 +539,7 @@ public partial class MainForm
         if (session.RestoreExisting)
         {
             var restoredWindow = DisplayWindowManager.RestoreDisplayWindow(display.DisplayId);
-            if (restoredWindow != nint.Zero)
+            if (restoredWindow != IntPtr.Zero)
             {
                 displayWindows[display.DisplayId] = restoredWindow;
                 UpdateStatus("Restored " + display);
@@ -548,7 +548,7 @@ public partial class MainForm
             {
                 UpdateStatus(display + " is already open on this PC. Use the Windows taskbar if its window is not visible.");
             }
-            await LoadAvailableDisplaysAsync(false);
+            await RefreshDisplayAssignmentsAsync(false);
             return;
         }
         if (!session.Ok || !session.Acquired || string.IsNullOrWhiteSpace(session.SessionId))
@@ -558,6 +558,14 @@ public partial class MainForm
                 : session.Error);
             return;
         }
+        await LaunchDisplayAsync(display, session, serverPort);
+    }
+
+    /// <summary>
+    /// Launches the board for a session this device holds, claimed or transferred.
+    /// </summary>
+    private async Task LaunchDisplayAsync(DisplayAssignment display, DisplaySessionResponse session, string serverPort)
+    {
         var launchId = "companion-" + DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
         var url = $"http://{server.IPAddress}:{serverPort}/{ServerScriptFolder}/{SiteRoutes.Board(ServerScriptFolder, display.BoardScript)}" +
                   $"?launch=control&launchId={Uri.EscapeDataString(launchId)}" +
@@ -608,11 +616,11 @@ public partial class MainForm
                 });
                 var positionedWindow = await DisplayWindowManager.PositionNewEdgeWindowAsync(
                     existingEdgeWindows, target);
-                if (positionedWindow != nint.Zero)
+                if (positionedWindow != IntPtr.Zero)
                 {
                     displayWindows[display.DisplayId] = positionedWindow;
                 }
-                UpdateStatus(positionedWindow != nint.Zero
+                UpdateStatus(positionedWindow != IntPtr.Zero
                     ? "Opened " + display + " at full screen size"
                     : "Opened " + display + "; Windows did not confirm the requested size");
             }
@@ -620,10 +628,10 @@ public partial class MainForm
             {
                 // No window handle is tracked in this case, so a later open cannot restore this
                 // window.
-                Process.Start(new ProcessStartInfo { FileName = url, UseShellExecute = true });
+                OpenInDefaultBrowser(url);
                 UpdateStatus("Opened " + display + " in the default browser because Microsoft Edge was not found");
             }
-            await LoadAvailableDisplaysAsync(false);
+            await RefreshDisplayAssignmentsAsync(false);
         }
         catch (Exception exception)
         {

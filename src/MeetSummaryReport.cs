@@ -13,7 +13,7 @@ internal static class MeetSummaryReport
     /// <summary>Report object (<c>{schema_version, report_id, meet, activity_date, captured_at_utc,
     /// environment, server_reachable, active_displays, peak_displays, manual_activations, is_final,
     /// displays}</c>) plus the compact four-number result object <c>{rows, active, peak, manual}</c>.</summary>
-    internal static (string Result, string Report) Build(
+    internal static (string Fingerprint, string Body) Build(
         Guid server,
         SummaryMeet meet,
         string environment,

@@ -297,6 +297,6 @@ internal sealed partial class MeetSummarySharing : IDisposable
     /// <summary>
     /// One to nine digits, with no leading zero.
     /// </summary>
-    [GeneratedRegex(@"\A[1-9][0-9]{0,8}\z")] private static partial Regex LocalCompetition();
-    [GeneratedRegex(@"\A[A-Za-z0-9_.-]{1,64}\z")] private static partial Regex FileDisplay();
+    private static Regex LocalCompetition() => new(@"\A[1-9][0-9]{0,8}\z");
+    private static Regex FileDisplay() => new(@"\A[A-Za-z0-9_.-]{1,64}\z");
 }

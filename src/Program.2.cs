@@ -3,7 +3,6 @@ namespace TorneVex;
 static class Program {
 	[STAThread]
 	static void Main() {
-		Application.SetHighDpiMode(HighDpiMode.DpiUnaware);
 		Application.EnableVisualStyles();
 		Application.SetCompatibleTextRenderingDefault(false);
 		string appDir = AppContext.BaseDirectory;

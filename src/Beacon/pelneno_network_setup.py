@@ -1,0 +1,7 @@
+#!/usr/bin/env python3
+"""Stand-in for pelneno_network_setup.py, part of the Beacon's own software (a device), which this project does
+not include. Companion uploads it during "Save Server"; the stand-in does nothing."""
+import sys
+
+print("pelneno_network_setup.py: stand-in for the Beacon's own software; nothing to do.")
+sys.exit(0)
