@@ -70,7 +70,7 @@ internal sealed class DisplayAssignment
         string Computer(string encoded, string fallback) => DecodeSharedText(encoded) is var name && !string.IsNullOrWhiteSpace(name) ? name : fallback;
         if (MultipleComputerWarning) return $"{this} has a multiple-computer warning.";
         if (IsOpenOnAnotherDevice(deviceId)) return $"{this} is open on {Computer(ActiveSession.ComputerName, "another computer")}.";
-        if (ActiveSession.Active) return $"{this} is open on this PC.";
+        if (ActiveSession.Active) return $"{this} is open" + (string.Equals(ActiveSession.DeviceId, deviceId, StringComparison.OrdinalIgnoreCase) ? " on this PC." : ".");
         return LastUsed.Found
             ? $"{this} is closed; it was last used by {Computer(LastUsed.ComputerName, "another computer")}" + (string.IsNullOrWhiteSpace(LastUsed.OpenedAt) ? "." : " on " + LastUsed.OpenedAt + ".")
             : $"{this} is closed.";

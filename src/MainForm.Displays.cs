@@ -134,14 +134,18 @@ public partial class MainForm
     private void DrawConfiguredDisplayItem(object? sender, DrawItemEventArgs e)
     {
         if (e.Index < 0 || assignedDisplayList.Items[e.Index] is not AssignedDisplayListItem item) return;
+        var display = item.Display;
         bool selected = (e.State & DrawItemState.Selected) != 0;
         Color back = selected ? SystemColors.Highlight : e.Index == lastSelectableDisplayIndex ? SystemColors.GradientInactiveCaption : e.BackColor;
         Color fore = selected ? SystemColors.HighlightText : item.CanOpen ? e.ForeColor : SystemColors.GrayText;
         using (var brush = new SolidBrush(back)) e.Graphics.FillRectangle(brush, e.Bounds);
         const TextFormatFlags flags = TextFormatFlags.VerticalCenter | TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix;
         int split = e.Bounds.Width * 11 / 20;
-        TextRenderer.DrawText(e.Graphics, item.Display.ToString(), e.Font, new Rectangle(e.Bounds.X + 6, e.Bounds.Y, split - 10, e.Bounds.Height), fore, flags);
-        TextRenderer.DrawText(e.Graphics, item.Display.GetStatusText(deviceId), e.Font, new Rectangle(e.Bounds.X + split, e.Bounds.Y, e.Bounds.Width - split - 6, e.Bounds.Height), selected ? fore : SystemColors.GrayText, flags | TextFormatFlags.Right);
+        TextRenderer.DrawText(e.Graphics, display.ToString(), e.Font, new Rectangle(e.Bounds.X + 6, e.Bounds.Y, split - 10, e.Bounds.Height), fore, flags);
+        string status = display.MultipleComputerWarning ? "Multiple-computer warning"
+            : display.IsOpenOnAnotherDevice(deviceId) ? "Open on " + (DisplayAssignment.DecodeSharedText(display.ActiveSession.ComputerName) is { Length: > 0 } name ? name : "another computer")
+            : display.ActiveSession.Active ? "Open on this PC" : "Closed";
+        TextRenderer.DrawText(e.Graphics, status, e.Font, new Rectangle(e.Bounds.X + split, e.Bounds.Y, e.Bounds.Width - split - 6, e.Bounds.Height), selected ? fore : SystemColors.GrayText, flags | TextFormatFlags.Right);
         e.DrawFocusRectangle();
     }
 

@@ -2,7 +2,8 @@
 // .nxscript API, the scoreboard and control pages and the live-view pages under the Live (API in
 // Live/api) and Testing site folders, keeps devices, displays, sessions, meet selections and Beacon
 // reservations in memory, and writes the Meet Summary count receipts that its boards would write.
-// Usage: ScoringServer [--address 10.77.0.2] [--port 10088] [--receipts DIR] [--data server-data.json]
+// Usage: ScoringServer [--address 10.77.0.2] [--port 10088] [--receipts MEETSUMMARY_DIR] [--data server-data.json]
+// MEETSUMMARY_DIR is the folder holding the live/ and beta/ gate folders that MeetSummarySharing reads.
 using System.Net;
 using System.Text;
 using System.Text.Json;
@@ -45,7 +46,7 @@ sealed class Selection
 
 sealed class Display
 {
-    public string Id = "", Name = "", NameKey = "", Event = "", Script = "", Beacon = "";
+    public string Id = "", Name = "", NameKey = "", Event = "", Script = "", Beacon = "", Environment = "live";
     public bool Hidden, Deleted, Retired, BoardValidated;
     public Session? Active, LastUsed;
     public Selection Selection = new();
@@ -186,9 +187,10 @@ sealed class Scoring(JsonElement data, string? receipts)
                 foreach (var key in q.AllKeys) target.MeetSetup[key!] = q[key]!;
                 return Json(new { ok = true, save_success = true });
             case "displaysession_acquire_v1.nxscript":
-                return Acquire(display, device, q);
             case "displaysession_transfer_v1.nxscript":
-                return Transfer(display, device, q);
+                // Boards write their receipts under the environment (live or beta) they were opened in.
+                if (display is not null) display.Environment = folder == "Live" ? "live" : "beta";
+                return api.StartsWith("displaysession_acquire") ? Acquire(display, device, q) : Transfer(display, device, q);
             case "displaysession_close_v1.nxscript":
                 var closes = display?.Active is { } open && open.Id == q["session"] && open.Device == device;
                 if (closes) { display!.Active = null; display.BoardValidated = false; }
@@ -384,8 +386,9 @@ sealed class Scoring(JsonElement data, string? receipts)
     }
 
     /// <summary>
-    /// Once a minute ends, writes one count receipt per display that sharing.ini names and whose
-    /// session is open, for the first shared meet its (or else the universal) selection shows.
+    /// Once a minute ends, writes one count receipt per display that the sharing.ini of its
+    /// environment (receipts/live or receipts/beta) names and whose session is open, for the first
+    /// shared meet its (or else the universal) selection shows.
     /// </summary>
     public void WriteReceipts()
     {
@@ -394,22 +397,29 @@ sealed class Scoring(JsonElement data, string? receipts)
         {
             var ended = receiptMinute;
             if (receipts is null || minute == ended || (receiptMinute = minute) == 0 || ended == 0) return;
-            var ini = Path.Combine(receipts, "sharing.ini");
+            foreach (var environment in new[] { "live", "beta" })
+                WriteReceipts(Path.Combine(receipts, environment), environment, ended);
+        }
+    }
+
+    void WriteReceipts(string root, string environment, long ended)
+    {
+            var ini = Path.Combine(root, "sharing.ini");
             if (!File.Exists(ini)) return;
             var settings = File.ReadAllLines(ini).Select(line => line.Split('=', 2)).Where(p => p.Length == 2).ToDictionary(p => p[0], p => p[1]);
             var meets = settings.GetValueOrDefault("meets", "").Split(',', StringSplitOptions.RemoveEmptyEntries);
             foreach (var (key, scope) in settings.Where(s => s.Key.StartsWith("display.")))
             {
-                if (!displays.TryGetValue(key[8..], out var d) || d.Active is null || !settings.TryGetValue("epoch", out var epoch)) continue;
+                if (!displays.TryGetValue(key[8..], out var d) || d.Active is null || d.Environment != environment ||
+                    !settings.TryGetValue("epoch", out var epoch)) continue;
                 var meet = (d.Selection.Meets.Count > 0 ? d.Selection : universal).Meets.Select(m => m.Id).FirstOrDefault(meets.Contains);
                 if (meet is null) continue;
-                var folder = Directory.CreateDirectory(Path.Combine(receipts, epoch)).FullName;
+                var folder = Directory.CreateDirectory(Path.Combine(root, epoch)).FullName;
                 var file = Path.Combine(folder, $"{d.Id}-{ended}.count");
                 File.WriteAllText(file + ".tmp", Receipt(ended, scope, meet, Type(d), d.Loads.GetValueOrDefault(ended)));
                 File.Move(file + ".tmp", file, true);
                 d.Loads.Remove(ended);
             }
-        }
     }
 
     static string Receipt(long minute, string display, string meet, string kind, int scores) =>
