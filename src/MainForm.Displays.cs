@@ -58,7 +58,7 @@ public partial class MainForm
     {
         if (universalMeetSelectors[index].SelectedItem is not MeetCatalogItem meet) return;
         var current = SelectionSessions(universalMeetSelection);
-        using var dialog = new SessionSelectionDialog(meet.MeetName, current, current);
+        using var dialog = new SessionSelectionDialog(meet.MeetName, meet.Sessions, current);
         if (dialog.ShowDialog(this) == DialogResult.OK) await SaveUniversalMeetSelectionAsync(dialog.SelectedSessions);
     }
 
@@ -109,7 +109,7 @@ public partial class MainForm
         if (dialog.ShowDialog(this) != DialogResult.OK) return;
         var chosen = meets.CheckedItems.Cast<MeetCatalogItem>().ToList();
         var current = SelectionSessions(display.MeetSelection);
-        using var sessions = new SessionSelectionDialog(string.Join(", ", chosen.Select(meet => meet.MeetName)), current, current);
+        using var sessions = new SessionSelectionDialog(string.Join(", ", chosen.Select(meet => meet.MeetName)), chosen.SelectMany(meet => meet.Sessions).ToList(), current);
         if (sessions.ShowDialog(this) != DialogResult.OK) return;
         await SaveSelectionAsync(display, chosen, sessions.SelectedSessions);
     }

@@ -59,6 +59,7 @@ internal sealed class MeetCatalogItem
     [JsonPropertyName("program")] public string Program { get; set; } = "";
     [JsonPropertyName("usesMenWomen")] public bool UsesMenWomen { get; set; }
     [JsonPropertyName("startDateUtc")] public string StartDateUtc { get; set; } = "";
+    [JsonPropertyName("sessions")] public List<string> Sessions { get; set; } = [];
 
     public override string ToString() => MeetName;
 }
