@@ -55,6 +55,7 @@ internal sealed class BeaconHistorySharing : IDisposable {
                 var state = JsonSerializer.Deserialize<Enrollment>(read);
                 if (state is null || !ValidToken(state.Token) || state.Pending is null) throw new InvalidDataException();
                 enrollment = state;
+                Status = "Sharing enabled.";
             } finally { CryptographicOperations.ZeroMemory(read); }
             timer.Start();
             _ = CollectAsync();

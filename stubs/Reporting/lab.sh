@@ -10,7 +10,8 @@ ns=$1 address=$2 pc=$3
 here=$(cd "$(dirname "$0")" && pwd)
 names="reporting.example pelneno.example pelneno.com updates.example"
 lab=$(mktemp -d /tmp/tornevex-reporting.XXXXXX)
-openssl req -x509 -newkey rsa:2048 -nodes -days 30 -subj "/CN=TorneVex lab root" \
+# Each root gets its own name: cert-sync files Mono's store by subject hash and drops an older root of the same name.
+openssl req -x509 -newkey rsa:2048 -nodes -days 30 -subj "/CN=TorneVex lab root ${lab##*.}" \
     -addext basicConstraints=critical,CA:TRUE -addext keyUsage=critical,keyCertSign,cRLSign \
     -keyout "$lab/root.key" -out "$lab/root.pem" 2>/dev/null
 openssl req -newkey rsa:2048 -nodes -subj /CN=pelneno.com -keyout "$lab/server.key" -out "$lab/server.csr" 2>/dev/null
@@ -18,7 +19,7 @@ printf 'basicConstraints=CA:FALSE\nextendedKeyUsage=serverAuth\nsubjectAltName=%
     "$(printf 'DNS:%s,' $names | sed 's/,$//')" > "$lab/server.ext"
 openssl x509 -req -days 30 -in "$lab/server.csr" -CA "$lab/root.pem" -CAkey "$lab/root.key" -CAcreateserial \
     -extfile "$lab/server.ext" -out "$lab/server.pem" 2>/dev/null
-rm "$lab/root.key" "$lab/server.csr" "$lab/server.ext"
+rm "$lab/root.key" "$lab/root.srl" "$lab/server.csr" "$lab/server.ext"
 
 ip netns exec "$ns" python3 "$here/reporting.py" --address "$address" --port 443 --cert "$lab/server.pem" \
     --key "$lab/server.key" --data "$lab/data" > "$lab/reporting.log" 2>&1 &
