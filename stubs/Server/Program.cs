@@ -264,7 +264,8 @@ sealed class Scoring(JsonElement data, string? receipts)
         if (meets.FirstOrDefault(m => !catalog.Contains(m.Id)) is { Id: not null } unknown)
             return Json(new { ok = false, conflict = false, error = "Unknown meet " + unknown.Id + "." });
         selection.Meets = meets;
-        selection.Sessions = Enumerable.Range(1, int.Parse(q["sessionCount"] ?? "0")).Select(i => Dec(q["session" + i])).ToList();
+        // Sessions stay the shared text (base64url) the program sent.
+        selection.Sessions = Enumerable.Range(1, int.Parse(q["sessionCount"] ?? "0")).Select(i => q["session" + i] ?? "").ToList();
         selection.Revision++;
         return Json(new { ok = true, conflict = false, revision = selection.Revision });
     }
@@ -273,21 +274,19 @@ sealed class Scoring(JsonElement data, string? receipts)
     {
         if (q["mode"] != "create") return Json(new { ok = false, error = "Unsupported mode." }, 400);
         string eventType = q["event"] ?? "", boardType = q["boardType"] ?? "";
-        var script = boardType switch
-        {
-            "" => eventType + "board_v1.nxscript",
-            "mens-6x1" => "6x1board.nxscript",
-            _ when boardType.StartsWith("womens-split-") => "split" + boardType[13..] + "board_v1.nxscript",
-            _ => Boards.FirstOrDefault(b => b.Type == boardType).Script
-        };
+        var script = boardType == "" ? eventType + "board_v1.nxscript" : Boards.FirstOrDefault(b => b.Type == boardType).Script;
         if (!Boards.Any(b => b.Script == script)) return Json(new { ok = false, error = "Unknown board type." }, 400);
         var candidates = new[] { (Id: q["display"] ?? "", Name: Dec(q["name"]), Key: q["nameKey"] ?? "") }
             .Concat(Enumerable.Range(2, 19).Select(n => (Id: q[$"candidate{n}Id"] ?? "", Name: Dec(q[$"candidate{n}Name"]), Key: q[$"candidate{n}Key"] ?? "")))
-            .Where(c => System.Text.RegularExpressions.Regex.IsMatch(c.Id, @"\A[A-Za-z0-9_.-]{1,64}\z") && c.Name.Trim().Length > 0).ToList();
-        bool Free((string Id, string Name, string Key) c) => !displays.ContainsKey(c.Id) &&
+            .ToList();
+        if (candidates.Any(c => !System.Text.RegularExpressions.Regex.IsMatch(c.Id, @"\A[A-Za-z0-9_.-]{1,64}\z") && c.Id.Length > 0) ||
+            candidates[0].Id.Length == 0 || candidates[0].Name.Trim().Length == 0)
+            return Json(new { ok = false, error = "Invalid display id or name." }, 400);
+        bool Free((string Id, string Name, string Key) c) => c.Id.Length > 0 && !displays.ContainsKey(c.Id) &&
             !displays.Values.Any(d => !d.Deleted && d.Event == eventType && string.Equals(d.NameKey, c.Key, StringComparison.OrdinalIgnoreCase));
-        var chosen = q["confirmRename"] == "1" ? candidates.FirstOrDefault(c => c.Id == q["confirmedDisplay"]) : candidates.FirstOrDefault();
-        if (chosen.Id is null || chosen.Id != q["confirmedDisplay"] && q["confirmRename"] == "1" || !Free(chosen))
+        // A confirmed rename asks for that candidate; otherwise the requested name itself.
+        var chosen = q["confirmRename"] == "1" ? candidates.FirstOrDefault(c => c.Id == q["confirmedDisplay"]) : candidates[0];
+        if (chosen.Id is null || !Free(chosen))
         {
             // Nothing is reserved; the first free candidate is proposed for confirmation.
             var proposal = candidates.Skip(1).FirstOrDefault(Free);
@@ -380,9 +379,14 @@ sealed class Scoring(JsonElement data, string? receipts)
         var rows = displays.Values.Select(d => $"<tr><td>{E(d.Id)}</td><td>{E(d.Name)}</td><td>{Type(d)}</td>" +
             $"<td>{(d.Active is { } s ? E(Dec(s.Computer)) + " (" + s.HostType + ")" : "closed")}</td><td>{(Recent(d.BoardAt) ? "reporting" : "not reporting")}</td>" +
             $"<td>{(d.Deleted ? "deleted" : d.Hidden ? "hidden" : "visible")}{(d.Beacon.Length > 0 ? " · Beacon " + E(d.Beacon) + (d.Retired ? " (retired)" : "") : "")}</td>" +
+            $"<td>{E(string.Join(" ", d.MeetSetup.Where(p => p.Key is "started" or "file").Select(p => p.Key + "=" + p.Value)))}</td>" +
             (control ? string.Concat(new[] { "hide", "show", "delete", "restore", "retire" }.Select(a => $"<td><a href=\"?display={Uri.EscapeDataString(d.Id)}&amp;action={a}\">{a}</a></td>")) : "") + "</tr>");
         return Html($"<title>{(control ? "Control Panel" : "Display Monitor")} — {E(computerName)}</title></head><body><h1>{(control ? "Control Panel" : "Display Monitor")}</h1>" +
-            "<table><tr><th>Display</th><th>Name</th><th>Board</th><th>Session</th><th>Board</th><th>State</th></tr>" + string.Concat(rows) + "</table>");
+            "<table><tr><th>Display</th><th>Name</th><th>Board</th><th>Session</th><th>Board</th><th>State</th><th>MultiEvent</th>" +
+            (control ? "<th colspan=\"5\">Manage</th>" : "") + "</tr>" + string.Concat(rows) + "</table>" +
+            (control ? "" : "<h2>Devices</h2><table><tr><th>Device</th><th>Computer</th><th>Address</th><th>Role</th><th>Host</th><th>Version</th><th>Last seen</th></tr>" +
+                string.Concat(devices.Select(p => $"<tr><td>{E(p.Key)}</td><td>{E(Dec(p.Value.Computer))}</td><td>{E(p.Value.Ip)}</td><td>{E(p.Value.Role)}</td>" +
+                    $"<td>{E(p.Value.HostType)}</td><td>{E(Dec(p.Value.Version))}</td><td>{When(p.Value.Seen)}{(Recent(p.Value.Seen) ? "" : " (offline)")}</td></tr>")) + "</table>"));
     }
 
     /// <summary>
@@ -393,33 +397,37 @@ sealed class Scoring(JsonElement data, string? receipts)
     public void WriteReceipts()
     {
         var minute = DateTimeOffset.UtcNow.ToUnixTimeSeconds() / 60;
+        if (receipts is null) return;
         lock (gate)
         {
             var ended = receiptMinute;
-            if (receipts is null || minute == ended || (receiptMinute = minute) == 0 || ended == 0) return;
+            if (minute == ended) return;
+            receiptMinute = minute;
+            // The first tick only starts the clock; the minute it lands in has not been watched.
+            if (ended == 0) return;
             foreach (var environment in new[] { "live", "beta" })
                 WriteReceipts(Path.Combine(receipts, environment), environment, ended);
+            foreach (var display in displays.Values) display.Loads = display.Loads.Where(p => p.Key > ended).ToDictionary();
         }
     }
 
     void WriteReceipts(string root, string environment, long ended)
     {
-            var ini = Path.Combine(root, "sharing.ini");
-            if (!File.Exists(ini)) return;
-            var settings = File.ReadAllLines(ini).Select(line => line.Split('=', 2)).Where(p => p.Length == 2).ToDictionary(p => p[0], p => p[1]);
-            var meets = settings.GetValueOrDefault("meets", "").Split(',', StringSplitOptions.RemoveEmptyEntries);
-            foreach (var (key, scope) in settings.Where(s => s.Key.StartsWith("display.")))
-            {
-                if (!displays.TryGetValue(key[8..], out var d) || d.Active is null || d.Environment != environment ||
-                    !settings.TryGetValue("epoch", out var epoch)) continue;
-                var meet = (d.Selection.Meets.Count > 0 ? d.Selection : universal).Meets.Select(m => m.Id).FirstOrDefault(meets.Contains);
-                if (meet is null) continue;
-                var folder = Directory.CreateDirectory(Path.Combine(root, epoch)).FullName;
-                var file = Path.Combine(folder, $"{d.Id}-{ended}.count");
-                File.WriteAllText(file + ".tmp", Receipt(ended, scope, meet, Type(d), d.Loads.GetValueOrDefault(ended)));
-                File.Move(file + ".tmp", file, true);
-                d.Loads.Remove(ended);
-            }
+        var ini = Path.Combine(root, "sharing.ini");
+        if (!File.Exists(ini)) return;
+        var settings = File.ReadAllLines(ini).Select(line => line.Split('=', 2)).Where(p => p.Length == 2).ToDictionary(p => p[0], p => p[1]);
+        var meets = settings.GetValueOrDefault("meets", "").Split(',', StringSplitOptions.RemoveEmptyEntries);
+        foreach (var (key, scope) in settings.Where(s => s.Key.StartsWith("display.")))
+        {
+            if (!displays.TryGetValue(key[8..], out var d) || d.Active is null || d.Environment != environment ||
+                !settings.TryGetValue("epoch", out var epoch)) continue;
+            var meet = (d.Selection.Meets.Count > 0 ? d.Selection : universal).Meets.Select(m => m.Id).FirstOrDefault(meets.Contains);
+            if (meet is null) continue;
+            var folder = Directory.CreateDirectory(Path.Combine(root, epoch)).FullName;
+            var file = Path.Combine(folder, $"{d.Id}-{ended}.count");
+            File.WriteAllText(file + ".tmp", Receipt(ended, scope, meet, Type(d), d.Loads.GetValueOrDefault(ended)));
+            File.Move(file + ".tmp", file, true);
+        }
     }
 
     static string Receipt(long minute, string display, string meet, string kind, int scores) =>
