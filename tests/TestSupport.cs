@@ -1,6 +1,9 @@
 using System.Net;
 using System.Reflection;
 
+// Tests share fixed loopback ports, the WinForms thread and process-wide settings, so they run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace TorneVex.Tests;
 
 /// <summary>Calls the program's private members, and answers HTTP requests from a test's function.</summary>

@@ -43,12 +43,13 @@ stale() {
 }
 
 
-# hook SCRIPT NAME ADDRESS [ARGS]: runs stubs/lab/SCRIPT, when present, in the background inside
-# namespace tvlab-NAME with TVLAB_ADDRESS set; its output goes to $TVLAB_DIR/NAME.log.
-hook() {
-	[ -f "$lab/$1" ] || return 0
-	TVLAB_ADDRESS=$3 ip netns exec "tvlab-$2" bash "$lab/$1" "${@:4}" > "$TVLAB_DIR/$2.log" 2>&1 &
-}
+need=()
+for p in mono-devel libmono-system-windows-forms4.0-cil ca-certificates-mono xvfb xauth openssh-server sudo curl openssl python3 iproute2; do
+	dpkg -s "$p" >/dev/null 2>&1 || need+=("$p")
+done
+if [ ${#need[@]} -gt 0 ]; then
+	apt-get update -qq && DEBIAN_FRONTEND=noninteractive apt-get install -y -qq "${need[@]}" || exit 1
+fi
 
 if [ $# -eq 0 ] && stale "$exe" "$repo/src" "$repo/stubs/Runtime" "$repo/stubs/WinRT"; then
 	dotnet build "$repo/src/TorneVex.csproj" -nologo -v q || exit 1
@@ -93,12 +94,12 @@ done || true
 
 # Other stand-ins: the reporting stand-in (its lab TLS root is trusted for Mono) and two Beacons.
 bash "$repo/stubs/Reporting/lab.sh" tvlab-report 10.77.0.30 tvlab-pc
-hook beacon.sh beacon1 10.77.0.21 1
-hook beacon.sh beacon2 10.77.0.22 2
+bash "$repo/stubs/Beacon/lab.sh" tvlab-beacon2 10.77.0.22 beacon-deadbeef "Beacon 2" --event floor --display beacon-2-floor --server "$TVLAB_SERVER:$TVLAB_PORT" --folder Live
+bash "$repo/stubs/Beacon/lab.sh" tvlab-beacon1 10.77.0.21 beacon-0a1b2c3d "Beacon 1" --peer 10.77.0.22:47790
 
 echo "Lab up: scoring server http://$TVLAB_SERVER:$TVLAB_PORT/ (Live/api, Testing); logs in $TVLAB_DIR"
 cd "$TVLAB_DIR"
-run() { ip netns exec tvlab-pc runuser -u "$user" -- env MONO_IOMAP=all PATH="$repo/stubs/Browser:$PATH" \
+run() { ip netns exec tvlab-pc runuser -u "$user" -- env MONO_IOMAP=all TORNEVEX_BLUETOOTH=10.77.0.21:47790 PATH="$repo/stubs/Browser:$PATH" \
 	TVLAB_BROWSER_LOG="$TVLAB_DIR/browser.log" "$@"; }
 # In the background (keeping the terminal as input) so that TERM reaches the teardown at once.
 if [ $# -gt 0 ]; then run "$@" <&0 & else run xvfb-run -a mono "$exe" <&0 & fi
