@@ -467,15 +467,6 @@ public class BeaconBluetoothTests : IDisposable
 
 public class BeaconEnrollmentTests
 {
-    /// <summary>A new form installs the WinForms context, which nothing pumps here; the test's own is put back.</summary>
-    internal static MainForm NewForm()
-    {
-        var context = SynchronizationContext.Current;
-        var form = new MainForm(firstRunTest: true);
-        SynchronizationContext.SetSynchronizationContext(context);
-        return form;
-    }
-
     static object? Property(object target, string name) => target.GetType().GetProperty(name)!.GetValue(target);
 
     [Fact]
@@ -506,32 +497,35 @@ public class BeaconEnrollmentTests
     }
 
     [Fact]
-    public async Task EnrollmentSendsThisServerAndWaitsForThatBeaconsAnswer()
+    public void EnrollmentSendsThisServerAndWaitsForThatBeaconsAnswer()
     {
-        using var form = NewForm();
-        Private.Field<ServerInfo>(form, "server").IPAddress = "10.77.0.2";
-        var identity = Guid.NewGuid();
-        typeof(MainForm).GetField("selectedServerIdentity", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(form, identity);
-        using var udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
-        Task<bool> Enroll() => (Task<bool>)Private.Call(typeof(MainForm), form, "EnrollBeaconAsync",
-            new IPEndPoint(IPAddress.Loopback, LoopbackUdp.Port(udp)), "beacon-new1", "disp-7", "beam", CancellationToken.None)!;
+        using var server = new LoopbackServer();
+        MainFormHarness.Run(server, async form =>
+        {
+            Private.Field<ServerInfo>(form, "server").IPAddress = "10.77.0.2";
+            var identity = Guid.NewGuid();
+            typeof(MainForm).GetField("selectedServerIdentity", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(form, identity);
+            using var udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+            Task<bool> Enroll() => (Task<bool>)Private.Call(typeof(MainForm), form, "EnrollBeaconAsync",
+                new IPEndPoint(IPAddress.Loopback, LoopbackUdp.Port(udp)), "beacon-new1", "disp-7", "beam", CancellationToken.None)!;
 
-        var enrolling = Enroll();
-        var (message, _) = await LoopbackUdp.Serve(udp, _ =>
-        [
-            new { protocol = "pelneno-beacon-enroll/1", beaconId = "beacon-other", ok = false },
-            new { protocol = "pelneno-beacon-enroll/1", beaconId = "beacon-new1", ok = true }
-        ]);
-        Assert.True(await enrolling);
-        Assert.Equal(("pelneno-beacon-enroll/1", "beacon-new1", "disp-7", "beam", "10.77.0.2", 10088),
-            (message.GetProperty("protocol").GetString(), message.GetProperty("beaconId").GetString(), message.GetProperty("displayId").GetString(),
-             message.GetProperty("eventType").GetString(), message.GetProperty("serverAddress").GetString(), message.GetProperty("serverPort").GetInt32()));
-        Assert.Equal(Private.Field<string>(form, "ServerScriptFolder"), message.GetProperty("serverFolder").GetString());
-        Assert.Equal(identity.ToString("D"), message.GetProperty("serverId").GetString());
+            var enrolling = Enroll();
+            var (message, _) = await LoopbackUdp.Serve(udp, _ =>
+            [
+                new { protocol = "pelneno-beacon-enroll/1", beaconId = "beacon-other", ok = false },
+                new { protocol = "pelneno-beacon-enroll/1", beaconId = "beacon-new1", ok = true }
+            ]);
+            Assert.True(await enrolling);
+            Assert.Equal(("pelneno-beacon-enroll/1", "beacon-new1", "disp-7", "beam", "10.77.0.2", server.Port),
+                (message.GetProperty("protocol").GetString(), message.GetProperty("beaconId").GetString(), message.GetProperty("displayId").GetString(),
+                 message.GetProperty("eventType").GetString(), message.GetProperty("serverAddress").GetString(), message.GetProperty("serverPort").GetInt32()));
+            Assert.Equal(Private.Field<string>(form, "ServerScriptFolder"), message.GetProperty("serverFolder").GetString());
+            Assert.Equal(identity.ToString("D"), message.GetProperty("serverId").GetString());
 
-        var refused = Enroll();
-        await LoopbackUdp.Serve(udp, _ => [new { protocol = "pelneno-beacon-enroll/1", beaconId = "beacon-new1", ok = false }]);
-        Assert.False(await refused);
+            var refused = Enroll();
+            await LoopbackUdp.Serve(udp, _ => [new { protocol = "pelneno-beacon-enroll/1", beaconId = "beacon-new1", ok = false }]);
+            Assert.False(await refused);
+        });
     }
 }
 
@@ -540,32 +534,36 @@ public class BeaconDisplaysTabTests
     [Fact]
     public void TabShowsBeaconOnlyDisplaysWithTheirCountAndHidesWhenNoneRemain()
     {
-        using var form = BeaconEnrollmentTests.NewForm();
-        var tabs = Private.Field<TabControl>(form, "configuredDisplayTabs");
-        var tab = Private.Field<TabPage>(form, "beaconDisplaysTab");
-        var panel = Private.Field<BeaconDisplayPanel>(form, "beaconDisplayPanel");
-        Assert.DoesNotContain(tab, tabs.TabPages.Cast<TabPage>());
-
-        var displays = new[]
+        using var server = new LoopbackServer();
+        MainFormHarness.Run(server, form =>
         {
-            new DisplayAssignment { DisplayId = "b1", DisplayName = "Beam Beacon", IsBeaconOnly = true, Hidden = true, ReservationKnown = true, ReservedBeaconId = "beacon-a1" },
-            new DisplayAssignment { DisplayId = "c1", DisplayName = "Vault PC" },
-            new DisplayAssignment { DisplayId = "b2", DisplayName = "Floor Beacon", IsBeaconOnly = true, Companion = { Available = true, LastSeenAt = "2025-03-01 10:00" } },
-            new DisplayAssignment { DisplayId = "b3", DisplayName = "Old Beacon", IsBeaconOnly = true, Deleted = true }
-        };
-        Private.Call(typeof(MainForm), form, "UpdateBeaconDisplayTab", displays.AsEnumerable());
-        Assert.Contains(tab, tabs.TabPages.Cast<TabPage>());
-        Assert.Equal("Beacon Displays (2)", tab.Text);
-        var rows = panel.Displays.Items.Cast<ListViewItem>().Select(i => string.Join(" | ", i.SubItems.Cast<ListViewItem.ListViewSubItem>().Select(s => s.Text))).ToArray();
-        Assert.Equal(new[]
-        {
-            "Beam Beacon | beacon-a1 | Hidden · Not reporting | Not available",
-            "Floor Beacon | Assignment unavailable | Online; board not reporting | 2025-03-01 10:00"
-        }, rows);
-        Assert.StartsWith("1 Beacon display is hidden", Private.Field<Label>(panel, "notice").Text);
+            var tabs = Private.Field<TabControl>(form, "configuredDisplayTabs");
+            var tab = Private.Field<TabPage>(form, "beaconDisplaysTab");
+            var panel = Private.Field<BeaconDisplayPanel>(form, "beaconDisplayPanel");
+            Assert.DoesNotContain(tab, tabs.TabPages.Cast<TabPage>());
 
-        Private.Call(typeof(MainForm), form, "UpdateBeaconDisplayTab", Enumerable.Empty<DisplayAssignment>());
-        Assert.DoesNotContain(tab, tabs.TabPages.Cast<TabPage>());
-        Assert.Equal("Beacon Displays (0)", tab.Text);
+            var displays = new[]
+            {
+                new DisplayAssignment { DisplayId = "b1", DisplayName = "Beam Beacon", IsBeaconOnly = true, Hidden = true, ReservationKnown = true, ReservedBeaconId = "beacon-a1" },
+                new DisplayAssignment { DisplayId = "c1", DisplayName = "Vault PC" },
+                new DisplayAssignment { DisplayId = "b2", DisplayName = "Floor Beacon", IsBeaconOnly = true, Companion = { Available = true, LastSeenAt = "2025-03-01 10:00" } },
+                new DisplayAssignment { DisplayId = "b3", DisplayName = "Old Beacon", IsBeaconOnly = true, Deleted = true }
+            };
+            Private.Call(typeof(MainForm), form, "UpdateBeaconDisplayTab", displays.AsEnumerable());
+            Assert.Contains(tab, tabs.TabPages.Cast<TabPage>());
+            Assert.Equal("Beacon Displays (2)", tab.Text);
+            var rows = panel.Displays.Items.Cast<ListViewItem>().Select(i => string.Join(" | ", i.SubItems.Cast<ListViewItem.ListViewSubItem>().Select(s => s.Text))).ToArray();
+            Assert.Equal(new[]
+            {
+                "Beam Beacon | beacon-a1 | Hidden · Not reporting | Not available",
+                "Floor Beacon | Assignment unavailable | Online; board not reporting | 2025-03-01 10:00"
+            }, rows);
+            Assert.StartsWith("1 Beacon display is hidden", Private.Field<Label>(panel, "notice").Text);
+
+            Private.Call(typeof(MainForm), form, "UpdateBeaconDisplayTab", Enumerable.Empty<DisplayAssignment>());
+            Assert.DoesNotContain(tab, tabs.TabPages.Cast<TabPage>());
+            Assert.Equal("Beacon Displays (0)", tab.Text);
+            return Task.CompletedTask;
+        });
     }
 }

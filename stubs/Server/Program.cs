@@ -347,7 +347,8 @@ sealed class Scoring(JsonElement data, string? receipts)
         var page = $"<script>var EVENT_NAME=\"{name}\";var BOARD={{type:\"{board.Type}\",eventID:{(board.Type.StartsWith("mens") ? 2 : 1)}}};</script>" +
             string.Concat(board.Events.Select(e => $"<div class=\"event\" data-event=\"{e}\"></div>"));
         if (q["display"] is not { } id) return Html($"<title>{board.Script} preview</title></head><body>{page}");
-        if (!displays.TryGetValue(id, out var display) || display.Deleted || display.Script != board.Script)
+        // A Beacon shows the board of the event it is set to, whatever board the display was made with.
+        if (!displays.TryGetValue(id, out var display) || display.Deleted || display.Script != board.Script && display.Active?.HostType != "beacon")
             return Html($"<title>Scoreboard</title></head><body>[Error] Display {E(id)} does not use this board.", 404);
         // Every board load is a board heartbeat; a load under a session that is not the active one is
         // a duplicate scoreboard (multiple-computer warning).

@@ -93,13 +93,13 @@ for _ in $(seq 50); do
 done || true
 
 # Other stand-ins: the reporting stand-in (its lab TLS root is trusted for Mono) and two Beacons.
-bash "$repo/stubs/Reporting/lab.sh" tvlab-report 10.77.0.30 tvlab-pc
+reporting=$(bash "$repo/stubs/Reporting/lab.sh" tvlab-report 10.77.0.30 tvlab-pc) && echo "$reporting"
 bash "$repo/stubs/Beacon/lab.sh" tvlab-beacon2 10.77.0.22 beacon-deadbeef "Beacon 2" --event floor --display beacon-2-floor --server "$TVLAB_SERVER:$TVLAB_PORT" --folder Live
 bash "$repo/stubs/Beacon/lab.sh" tvlab-beacon1 10.77.0.21 beacon-0a1b2c3d "Beacon 1" --peer 10.77.0.22:47790
 
 echo "Lab up: scoring server http://$TVLAB_SERVER:$TVLAB_PORT/ (Live/api, Testing); logs in $TVLAB_DIR"
 cd "$TVLAB_DIR"
-run() { ip netns exec tvlab-pc runuser -u "$user" -- env MONO_IOMAP=all TORNEVEX_BLUETOOTH=10.77.0.21:47790 PATH="$repo/stubs/Browser:$PATH" \
+run() { ip netns exec tvlab-pc runuser -u "$user" -- env MONO_IOMAP=all TORNEVEX_BLUETOOTH=10.77.0.21:47790 CURL_CA_BUNDLE="${reporting##*lab folder }/root.pem" PATH="$repo/stubs/Browser:$PATH" \
 	TVLAB_BROWSER_LOG="$TVLAB_DIR/browser.log" "$@"; }
 # In the background (keeping the terminal as input) so that TERM reaches the teardown at once.
 if [ $# -gt 0 ]; then run "$@" <&0 & else run xvfb-run -a mono "$exe" <&0 & fi
