@@ -120,7 +120,7 @@ public partial class MainForm : Form
     {
         var menu = new MenuStrip { Name = "applicationMenu", Dock = DockStyle.Top };
         var file = new ToolStripMenuItem("&File");
-        file.DropDownItems.Add(new ToolStripMenuItem("&Minimize to Tray", null, (_, _) => { Hide(); ShowInTaskbar = false; trayIcon.Visible = true; }));
+        file.DropDownItems.Add(new ToolStripMenuItem("&Minimize to Tray", null, (_, _) => { ShowInTaskbar = false; Hide(); trayIcon.Visible = true; }));
         // The Meet Summary and Beacon History entries are left out of the menu during a first-run
         // test.
         if (!firstRunTest) file.DropDownItems.Add("Meet Summary…", null, async (_, _) => await OpenMeetSummaryAsync());

@@ -166,8 +166,9 @@ partial class MainForm
         if (!exitRequested && e.CloseReason == CloseReason.UserClosing)
         {
             e.Cancel = true;
-            Hide();
+            // Mono shows a hidden form again when ShowInTaskbar changes, so it changes first.
             ShowInTaskbar = false;
+            Hide();
             trayIcon.Visible = true;
             if (!Settings.Default.HideToTrayNoticeDismissed)
             {

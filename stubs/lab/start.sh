@@ -15,9 +15,11 @@ bridge=tvlab0
 hosts=(pc:10.77.0.10 server:10.77.0.2 beacon1:10.77.0.21 beacon2:10.77.0.22 report:10.77.0.30)
 exe=$repo/src/bin/Debug/net48/TorneVex.exe
 server=$repo/stubs/Server/bin/Debug/net10.0/ScoringServer.dll
-# Mono 6.8 ignores MONO_IOMAP, so the program's C:\ProScore5\... Meet Summary folder is a folder of
-# that literal name under its working directory ($TVLAB_DIR); the server's boards write there.
-receipts=${TVLAB_RECEIPTS:-$TVLAB_DIR/'C:\ProScore5\Server\PelneNoData\MeetSummary'}
+# Mono 6.8 ignores MONO_IOMAP: some of its file calls keep the backslashes of the program's
+# C:\ProScore5\... Meet Summary folder as part of one name, others turn them into folders. Under the
+# program's working directory ($TVLAB_DIR) the one name is a link to the folders, so both reach the
+# folder the server's boards write to.
+receipts=${TVLAB_RECEIPTS:-$TVLAB_DIR/C:/ProScore5/Server/PelneNoData/MeetSummary}
 user=${SUDO_USER:-root}
 
 [ "$(id -u)" = 0 ] || { echo "start.sh: run as root (sudo)." >&2; exit 1; }
@@ -63,7 +65,8 @@ trap teardown EXIT
 trap 'exit 130' INT
 trap 'exit 143' TERM
 mkdir -p "$TVLAB_DIR" "$receipts"
-chown "$user" "$TVLAB_DIR" "$receipts"
+ln -sfn "$receipts" "$TVLAB_DIR/"'C:\ProScore5\Server\PelneNoData\MeetSummary'
+chown -R "$user" "$TVLAB_DIR"
 
 ip link add "$bridge" type bridge
 sysctl -qw "net.ipv6.conf.$bridge.disable_ipv6=1"
