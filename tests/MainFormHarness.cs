@@ -193,6 +193,9 @@ sealed class SettingsScope : IDisposable
     static readonly string[] Names = ["LastServerIdentity", "LastServerAddress", "LastServerPort", "DeviceId", "OperatingRole", "HideToTrayNoticeDismissed", "SiteFolder"];
     readonly object[] values = [.. Names.Select(name => Settings.Default[name])];
 
+    // No saved server identity, so no test can start a rediscovery sweep of this machine's networks.
+    public SettingsScope() => Settings.Default.LastServerIdentity = "";
+
     public void Dispose()
     {
         for (int i = 0; i < Names.Length; i++) Settings.Default[Names[i]] = values[i];
