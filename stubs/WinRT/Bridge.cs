@@ -1,5 +1,11 @@
 // Stand-in for the PC's Bluetooth LE radio link: a line-protocol client of the Bluetooth bridge at
 // TORNEVEX_BLUETOOTH (host:port); not the real radio.
+// The line protocol (one request line, one reply line unless noted):
+//   STATE -> "STATE ON" | "STATE OFF";  POWER ON -> "OK"
+//   SCAN -> "ADV <address, 12 hex> <rssi> <hex of the 0x21 service-data section>" lines, then "END"
+//   CONNECT <address> -> "OK" | "ERR <text>"; the connection is then the GATT session:
+//   MTU -> "MTU <n>";  SERVICE <guid> / CHAR <guid> -> "OK" | "ERR <text>"
+//   WRITE <hex> -> "OK" (write with response);  READ -> "DATA <hex>" (the characteristic value)
 using System.Net.Sockets;
 using System.Text;
 
