@@ -82,9 +82,10 @@ internal sealed class DisplayAssignment
     /// </summary>
     internal static string DecodeSharedText(string value, string fallback = "")
     {
+        if (value is null) return fallback;
         try
         {
-            var base64 = (value ?? "").Replace('-', '+').Replace('_', '/');
+            var base64 = value.Replace('-', '+').Replace('_', '/');
             return System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(base64.PadRight(base64.Length + (4 - base64.Length % 4) % 4, '=')));
         }
         catch (FormatException)

@@ -97,18 +97,12 @@ namespace TorneVex
                     // Many hosts are probed, so each probe must fail fast: 1.2 s timeout, 16 KB
                     // response cap, and no redirect, so the answer comes from the probed address
                     // itself.
-                    using (HttpClientHandler probeHandler = new HttpClientHandler { UseProxy = false, AllowAutoRedirect = false })
-                    using (HttpClient probeClient = new HttpClient(probeHandler)
+                    using (HttpClient probeClient = CreateProbeClient())
                     {
-                        Timeout = TimeSpan.FromMilliseconds(1200),
-                        MaxResponseContentBufferSize = 16 * 1024
-                    })
-                    {
-                        (IPAddress address, IPAddress subnetMask)[] networks = LocalNetworks.Interfaces().ToArray();
                         // Candidates are this computer's interface addresses followed by every
                         // host of each local subnet. The probe returns the identity each candidate
                         // reports, and the saved address is passed as well.
-                        string resolvedAddress = await ServerRediscovery.FindAsync(selectedServerIdentity, serverAddress, networks.Select(network => network.address.ToString()).Concat(networks.SelectMany(network => LocalNetworks.Hosts(network.address, network.subnetMask))), async (string address, CancellationToken token) => (await ServerSetupCheck.CheckAsync(probeClient, new UtilityServer(address, portNumber, ServerScriptFolder, address), token)).Identity, connectionLifetime.Token);
+                        string resolvedAddress = await ServerRediscovery.FindAsync(selectedServerIdentity, serverAddress, LocalCandidateAddresses(), async (string address, CancellationToken token) => (await ServerSetupCheck.CheckAsync(probeClient, new UtilityServer(address, portNumber, ServerScriptFolder, address), token)).Identity, connectionLifetime.Token);
                         // Returning inside the try skips the ScheduleReconnect at the end of the
                         // method, so each failed search schedules exactly one retry.
                         if (resolvedAddress == null)
@@ -609,24 +603,7 @@ namespace TorneVex
         /// Restores the characters and pads to a multiple of 4: "aGk" becomes "aGk=". Any failure
         /// yields the text "[]" instead of throwing.
         /// </summary>
-        private static string DecodeText(string value)
-        {
-            try
-            {
-                string base64 = value.Replace('-', '+').Replace('_', '/');
-
-                while (base64.Length % 4 != 0)
-                {
-                    base64 += "=";
-                }
-
-                return System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(base64));
-            }
-            catch
-            {
-                return "[]";
-            }
-        }
+        private static string DecodeText(string value) => DisplayAssignment.DecodeSharedText(value, "[]");
 
         private async Task LoadAvailableDisplaysAsync(bool showNormalStatus = true)
         {

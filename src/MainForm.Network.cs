@@ -34,8 +34,7 @@ public partial class MainForm : Form
         UpdateStatus("Searching the local networks for PelneNo servers…");
         try
         {
-            using var handler = new HttpClientHandler { UseProxy = false, AllowAutoRedirect = false };
-            using var client = new HttpClient(handler) { Timeout = TimeSpan.FromMilliseconds(1200), MaxResponseContentBufferSize = 16 * 1024 };
+            using var client = CreateProbeClient();
             using var probes = new SemaphoreSlim(32);
             var probe = new ServerProbe { owner = this, client = client, probes = probes, portNumber = portNumber, serverPort = serverPort, verifiedEndpoints = [] };
             var networks = LocalNetworks.Interfaces().ToArray();
@@ -109,17 +108,28 @@ public partial class MainForm : Form
     }
 
     /// <summary>
+    /// The addresses a server search probes: this PC's IPv4 addresses, then every host of its subnets.
+    /// </summary>
+    private static IEnumerable<string> LocalCandidateAddresses()
+    {
+        var networks = LocalNetworks.Interfaces().ToArray();
+        return networks.Select(n => n.Address.ToString()).Concat(networks.SelectMany(n => LocalNetworks.Hosts(n.Address, n.Mask)));
+    }
+
+    /// <summary>
+    /// A short-lived client for server probes: no proxy, no redirects, 1.2 s, at most 16 KiB.
+    /// </summary>
+    private static HttpClient CreateProbeClient() =>
+        new(new HttpClientHandler { UseProxy = false, AllowAutoRedirect = false }) { Timeout = TimeSpan.FromMilliseconds(1200), MaxResponseContentBufferSize = 16 * 1024 };
+
+    /// <summary>
     /// Servers on this PC's networks whose Beacon setup check passes for the port and folder.
     /// </summary>
     private async Task<IReadOnlyList<UtilityServer>> DiscoverUtilityServersAsync(int port, string folder, CancellationToken cancellation)
     {
-        using var handler = new HttpClientHandler { UseProxy = false, AllowAutoRedirect = false };
-        using var client = new HttpClient(handler) { Timeout = TimeSpan.FromMilliseconds(1200), MaxResponseContentBufferSize = 16 * 1024 };
+        using var client = CreateProbeClient();
         using var probes = new SemaphoreSlim(32);
-        var networks = LocalNetworks.Interfaces().ToArray();
-        var found = await Task.WhenAll(networks.Select(n => n.Address.ToString())
-            .Concat(networks.SelectMany(n => LocalNetworks.Hosts(n.Address, n.Mask))).Distinct()
-            .Select(async address =>
+        var found = await Task.WhenAll(LocalCandidateAddresses().Distinct().Select(async address =>
             {
                 await probes.WaitAsync(cancellation);
                 try
@@ -140,7 +150,7 @@ public partial class MainForm : Form
     /// </summary>
     private Task LoadServerSubnetAsync()
     {
-        if (!LocalNetworks.Interfaces().Any(n => n.Address.ToString() == server.IPAddress || LocalNetworks.Hosts(n.Address, n.Mask).Contains(server.IPAddress)))
+        if (!LocalCandidateAddresses().Contains(server.IPAddress))
             UpdateStatus("The server is outside this PC's local networks. Automatic reconnection can find it only at its saved address.");
         return Task.CompletedTask;
     }
