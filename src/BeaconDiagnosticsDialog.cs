@@ -130,11 +130,20 @@ namespace TorneVex
             // hour.
             int hours = new[] { 1, 6, 24 }[Math.Max(0, window.SelectedIndex)];
             if (load != null) { ApplyReport(await load(hours, lifetime.Token)); return; }
-            using var client = new BeaconManagementClient(beacon);
-            var current = await client.SendAsync(new { action = "status" }, lifetime.Token);
-            BeaconDiagnosticsReport.EnsureSupported(current);
-            firmware = BeaconDiagnosticsReport.Text(current, "firmware");
-            ApplyReport(await client.SendAsync(new { action = "diagnostics", hours }, lifetime.Token));
+            // A refusal (not paired, no Diagnostics support) or an unreachable Beacon is shown on
+            // the status line; a request that ran out of time is reported as such.
+            try
+            {
+                using var client = new BeaconManagementClient(beacon);
+                var current = await client.SendAsync(new { action = "status" }, lifetime.Token);
+                BeaconDiagnosticsReport.EnsureSupported(current);
+                firmware = BeaconDiagnosticsReport.Text(current, "firmware");
+                ApplyReport(await client.SendAsync(new { action = "diagnostics", hours }, lifetime.Token));
+            }
+            catch (Exception ex) when (ex is InvalidOperationException or HttpRequestException or OperationCanceledException)
+            {
+                if (!IsDisposed) status.Text = ex is OperationCanceledException ? "No answer from the Beacon in time." : ex.Message;
+            }
         }
 
         internal void ApplyReport(JsonElement result)

@@ -204,7 +204,7 @@ public partial class MainForm
     private Task OpenBeaconLiveViewAsync(DisplayAssignment display) => OpenLiveViewAsync(display);
 
     /// <summary>
-    /// The viewer page shows the latest frame the hosting device sends (CONTRACTS.md B).
+    /// The viewer page shows the latest frame the hosting device sends.
     /// </summary>
     private Task OpenLiveViewAsync(DisplayAssignment display) =>
         OpenBrowserPageAsync($"http://{server.IPAddress}:{txtPort.Text.Trim()}/{SiteRoutes.ApiFolder(ServerScriptFolder)}/liveview_v1.nxscript?display={Uri.EscapeDataString(display.DisplayId)}",

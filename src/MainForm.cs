@@ -399,6 +399,7 @@ public partial class MainForm : Form
         editMeetSelectionButton.Location = new(160, 250);
         editMeetSelectionButton.Size = new(145, 30);
         editMeetSelectionButton.Text = "Meet Selection";
+        editMeetSelectionButton.Visible = false;
         editMeetSelectionButton.Click += async (_, _) => await EditSelectedMeetSelectionAsync();
         btnOpenAssignedDisplay.Location = new(680, 82);
         btnOpenAssignedDisplay.Size = new(260, 42);

@@ -23,7 +23,7 @@ internal static class MeetSummaryReport
         Guid reportId,
         bool? reachable = true)
     {
-        TimeZoneInfo zone = TimeZoneInfo.FindSystemTimeZoneById(meet.Zone);
+        TimeZoneInfo zone = TimeZoneConverter.TZConvert.GetTimeZoneInfo(meet.Zone);
         bool today = Day(now.ToUnixTimeSeconds() / 60, zone) == day;
         // Receipts must be non-empty, because Max throws on an empty sequence. The peak starts as
         // the most distinct displays seen in any single minute.

@@ -192,7 +192,7 @@ internal sealed partial class MeetSummarySharing : IDisposable
             Kind = kinds[r.Meet + "/" + r.Display.ToString("N")] }).ToList();
         foreach (SummaryMeet meet in current.Meets)
         {
-            TimeZoneInfo zone = TimeZoneInfo.FindSystemTimeZoneById(meet.Zone);
+            TimeZoneInfo zone = TimeZoneConverter.TZConvert.GetTimeZoneInfo(meet.Zone);
             foreach (var days in receipts.Where(r => r.Meet == meet.LocalId)
                          .GroupBy(r => MeetSummaryReport.Day(r.Minute, zone)))
             {

@@ -35,7 +35,7 @@ static class LoopbackUdp
     internal static string Nonce(JsonElement request) => request.GetProperty("nonce").GetString()!;
 }
 
-/// <summary>The Beacon side of the encrypted management API (CONTRACTS C), answering through the client's transport.</summary>
+/// <summary>The Beacon side of the encrypted management API, answering through the client's transport.</summary>
 sealed class ManagementBeacon(string beaconId)
 {
     internal const string Code = "0123456789abcdef0123456789ABCDEF";
@@ -151,6 +151,14 @@ public class BeaconUtilitiesTests : IDisposable
 
         using var impostor = new BeaconManagementClient(beacon with { Id = "beacon-gym2" }, folder, transport: side.Answer);
         Assert.Contains("identity changed", (await Assert.ThrowsAsync<InvalidOperationException>(() => impostor.PreparePairingAsync(default))).Message);
+    }
+
+    [Fact]
+    public async Task DiagnosticsOfAnUnpairedBeaconShowTheRefusalOnTheStatusLine()
+    {
+        using var dialog = new BeaconDiagnosticsDialog(new UtilityBeacon("beacon-" + Guid.NewGuid().ToString("N"), "Gym", "127.0.0.1", ""));
+        await dialog.RefreshAsync();
+        Assert.Equal("Pair this Companion with the Beacon first.", Private.Field<Label>(dialog, "status").Text);
     }
 
     [Fact]
@@ -313,7 +321,7 @@ public class BeaconRulesTests
     }
 }
 
-/// <summary>The Beacon's Bluetooth bridge (CONTRACTS F) on 127.0.0.1, named by TORNEVEX_BLUETOOTH for each test.</summary>
+/// <summary>The Beacon's Bluetooth bridge (the line protocol of stubs/WinRT) on 127.0.0.1, named by TORNEVEX_BLUETOOTH for each test.</summary>
 public class BeaconBluetoothTests : IDisposable
 {
     readonly TcpListener listener = new(IPAddress.Loopback, 0);

@@ -383,7 +383,10 @@ public class MainDisplayServerControlsTests
         MainFormHarness.Run(server, async form =>
         {
             Assert.True(await form.ConnectAsync());
+            // The role change registers the device again; its status must land before the click's.
+            form.Get<Label>("lblStatus").Text = "";
             form.Get<ComboBox>("cmbOperatingRole").SelectedIndex = (int)CompanionRole.ServerControlPc;
+            await MainFormHarness.WaitUntil(() => form.Status().StartsWith("Status: Registered this device"));
             var controlPanel = form.Get<Button>("openControlPanelButton");
             Assert.True(controlPanel.Enabled);
             DisplayScenario.Click(controlPanel);

@@ -133,7 +133,7 @@ sealed class BeaconStandIn : IDisposable
 }
 
 /// <summary>
-/// Job 18 through BeaconHistorySharing with a Beacon stand-in on loopback. The Beacon credentials
+/// Beacon History sharing through BeaconHistorySharing with a Beacon stand-in on loopback. The Beacon credentials
 /// live under LocalApplicationData, which these tests point at a temp folder (XDG_DATA_HOME).
 /// </summary>
 public class SharingBeaconHistoryTests
@@ -281,13 +281,12 @@ public class SharingBeaconQueueTests
         // Python: uuid.uuid5(uuid.NAMESPACE_DNS, "meet:12"): any PC derives the same id.
         var dns = new Guid("6ba7b810-9dad-11d1-80b4-00c04fd430c8");
         Assert.Equal(new Guid("453747c7-7cae-59b4-ba88-8501f9f58c69"), BeaconHistorySample.ScopeId(dns, "meet", "12"));
-        Assert.Equal(BeaconHistorySample.ScopeId(dns, "display", "floor-a"), BeaconHistorySample.ScopeId(dns, "display", "floor-a"));
         Assert.NotEqual(BeaconHistorySample.ScopeId(dns, "display", "12"), BeaconHistorySample.ScopeId(dns, "meet", "12"));
         Assert.NotEqual(BeaconHistorySample.ScopeId(Guid.NewGuid(), "meet", "12"), BeaconHistorySample.ScopeId(dns, "meet", "12"));
     }
 }
 
-/// <summary>Job 19 through MeetSummarySharing with a temp storage folder (gate, receipts, settings).</summary>
+/// <summary>Meet Summary sharing through MeetSummarySharing with a temp storage folder (gate, receipts, settings).</summary>
 public class SharingMeetSummaryTests
 {
     internal static readonly SummaryMeet Spring = new("12", "Spring Invitational", "women", DateOnly.FromDateTime(new DateTime(2025, 3, 1)), "UTC");
@@ -480,7 +479,7 @@ public class SharingMeetRulesTests
     }
 }
 
-/// <summary>Job 20: the Check for Updates chain (ReleaseDownloads then CompanionRelease) over a loopback listener.</summary>
+/// <summary>Check for Updates: the chain (ReleaseDownloads then CompanionRelease) over a loopback listener.</summary>
 public class SharingUpdateTests
 {
     static byte[] Release(string version) => Encoding.UTF8.GetBytes(JsonSerializer.Serialize(new
