@@ -129,21 +129,27 @@ namespace TorneVex
             // Index 0, 1, 2 maps to 1, 6, 24 hours; with no selection (-1) this falls back to one
             // hour.
             int hours = new[] { 1, 6, 24 }[Math.Max(0, window.SelectedIndex)];
-            if (load != null) { ApplyReport(await load(hours, lifetime.Token)); return; }
-            // A refusal (not paired, no Diagnostics support) or an unreachable Beacon is shown on
-            // the status line; a request that ran out of time is reported as such.
+            // One load at a time: the window choice and Refresh are off until it ends, so an older
+            // result cannot overwrite a newer one.
+            if (busy) return;
+            busy = true; window.Enabled = refresh.Enabled = false;
+            // A refusal (not paired, no Diagnostics support), an unreachable Beacon or an
+            // unsupported report is shown on the status line; a request that ran out of time is
+            // reported as such. Once the window has closed nothing is shown.
             try
             {
+                if (load != null) { ApplyReport(await load(hours, lifetime.Token)); return; }
                 using var client = new BeaconManagementClient(beacon);
                 var current = await client.SendAsync(new { action = "status" }, lifetime.Token);
                 BeaconDiagnosticsReport.EnsureSupported(current);
                 firmware = BeaconDiagnosticsReport.Text(current, "firmware");
                 ApplyReport(await client.SendAsync(new { action = "diagnostics", hours }, lifetime.Token));
             }
-            catch (Exception ex) when (ex is InvalidOperationException or HttpRequestException or OperationCanceledException)
+            catch (Exception ex)
             {
                 if (!IsDisposed) status.Text = ex is OperationCanceledException ? "No answer from the Beacon in time." : ex.Message;
             }
+            finally { busy = false; if (!IsDisposed) window.Enabled = refresh.Enabled = true; }
         }
 
         internal void ApplyReport(JsonElement result)

@@ -152,9 +152,9 @@ internal sealed class BeaconHistorySharing : IDisposable {
         try {
             IReadOnlyList<UtilityBeacon> reachable = await discover(ct);
             ct.ThrowIfCancellationRequested();
+            // The latest discovery's address replaces the one stored for the same device.
             foreach (UtilityBeacon beacon in reachable)
-                if (!lastReachable.ContainsKey(beacon.Id))
-                    lastReachable[beacon.Id] = beacon;
+                lastReachable[beacon.Id] = beacon;
             // Devices absent from the latest discovery are dropped. Ids compare
             // case-insensitively.
             foreach (string id in lastReachable.Keys.Except(reachable.Select(b => b.Id), StringComparer.OrdinalIgnoreCase).ToList())
@@ -174,8 +174,13 @@ internal sealed class BeaconHistorySharing : IDisposable {
                 // pass are already on disk if a later step fails.
                 Persist(current);
             }
-            await DeliverAsync(current, ct);
-        } catch (OperationCanceledException) {
+            // A pass that delivered everything clears the notice of an earlier failed one.
+            if (await DeliverAsync(current, ct)) Status = "Sharing enabled.";
+        } catch (OperationCanceledException) when (ct.IsCancellationRequested) {
+        } catch (Exception ex) {
+            // An outage, an unreachable Beacon or an unexpected reply ends the pass; the queue
+            // stays for the next one.
+            Status = $"Beacon History check interrupted ({ex.Message}). {current.Pending.Count} samples pending.";
         } finally { busy = false; }
     }
 

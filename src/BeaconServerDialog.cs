@@ -176,11 +176,8 @@ internal sealed class BeaconServerDialog : Form
         Busy(true); status.Text = "Checking the scoring server and Beacon…";
         try
         {
-            string identity;
-            // Any failure leaves the identity empty and setup still runs. The readback then
-            // expects an empty saved serverId.
-            try { identity = await ServerIdentityAsync(); }
-            catch { identity = ""; }
+            // A server whose identity cannot be read stops setup here, before the Beacon is touched.
+            string identity = await ServerIdentityAsync();
             var trustedKey = await TrustedHostKeyAsync(address, user);
             if (trustedKey is null) { status.Text = "Device trust canceled. The Beacon was not changed."; return; }
             await Task.Run(async () =>

@@ -211,8 +211,12 @@ internal static class BeaconUtilitiesClient
             JsonSerializer.Serialize(new { protocol = Protocol, beaconId = beacon.Id }),
             Encoding.UTF8, "application/json");
         using var reply = await client.PostAsync(endpoint + "/identify", body, cancellation);
-        using var document = JsonDocument.Parse(
-            await reply.Content.ReadAsStringAsync(cancellation));
+        var replyText = await reply.Content.ReadAsStringAsync(cancellation);
+        // A refusal may come with an empty or non-JSON body; it is read as an empty object.
+        JsonDocument parsed;
+        try { parsed = JsonDocument.Parse(replyText); }
+        catch (JsonException) when (!reply.IsSuccessStatusCode) { parsed = JsonDocument.Parse("{}"); }
+        using var document = parsed;
         // Rate limiting here must not look successful.
         if (reply.StatusCode == (System.Net.HttpStatusCode)429)
         {

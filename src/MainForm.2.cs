@@ -471,6 +471,9 @@ namespace TorneVex
             // Set only after the early checks; the finally block clears it on every path inside
             // the try.
             deviceHeartbeatInProgress = true;
+            // The first heartbeat runs inside the attempt that made the session; only an attempt
+            // that starts later replaces it.
+            bool startedInAttempt = connectionAttemptInProgress;
             try
             {
                 string serverPort = txtPort.Text.Trim();
@@ -485,7 +488,7 @@ namespace TorneVex
                     // The port is reread from the text box on every heartbeat. Text that does not
                     // parse throws, and the catch below counts it as a heartbeat failure.
                     ServerSetupResult setup = await ServerSetupCheck.CheckAsync(new UtilityServer(server.IPAddress, int.Parse(serverPort), ServerScriptFolder, server.IPAddress), connectionLifetime.Token);
-                    if (!server.Connected || connectionAttemptInProgress || selectedServerIdentity != checkingIdentity || server.IPAddress != checkingAddress)
+                    if (!server.Connected || connectionAttemptInProgress != startedInAttempt || selectedServerIdentity != checkingIdentity || server.IPAddress != checkingAddress)
                     {
                         return;
                     }
@@ -520,7 +523,7 @@ namespace TorneVex
 
                 // Never apply a slow old response if the user disconnected
                 // or a manual connection attempt has replaced the session.
-                if (!server.Connected || connectionAttemptInProgress)
+                if (!server.Connected || connectionAttemptInProgress != startedInAttempt)
                 {
                     return;
                 }
@@ -661,6 +664,8 @@ namespace TorneVex
                     // On failure the assignments and the selection are cleared, so no stale
                     // display stays openable.
                     deviceDisplayAssignments.Clear();
+                    availableDisplays.Clear();
+                    UpdateAssignedDisplayUi();
                     selectedAssignedDisplayId = "";
                     assignedDisplay = null;
                     btnOpenAssignedDisplay.Enabled = false;

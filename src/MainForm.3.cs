@@ -46,7 +46,7 @@ public partial class MainForm : Form
             program.SelectedItem = item?.UsesMenWomen == true && program.Items.Contains(item.Program) ? item.Program : "Women";
             // The catalog date is parsed with invariant culture as UTC, and only its date part is
             // kept. A missing or unparseable date falls back to today.
-            start.Value = (item?.StartDateUtc != null && DateTime.TryParse(item.StartDateUtc, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.AssumeUniversal, out var date)) ? date.Date : DateTime.Today;
+            start.Value = (item?.StartDateUtc != null && DateTime.TryParse(item.StartDateUtc, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.AssumeUniversal | System.Globalization.DateTimeStyles.AdjustToUniversal, out var date)) ? date.Date : DateTime.Today;
         }
         comp.SelectedIndexChanged += (_, _) => syncProgram();
         // SelectedItem was set before the handler was attached, so the initial state has to be

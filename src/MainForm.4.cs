@@ -95,9 +95,9 @@ d
             };
 
             // Start date comes from the shared meet first, then from the catalog's UTC start if it
-            // parses (its local date), otherwise today.
+            // parses (its UTC date), otherwise today.
             start.Value = existing?.Start.ToDateTime(TimeOnly.MinValue) ??
-                (DateTime.TryParse(selected?.StartDateUtc, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.AssumeUniversal, out DateTime s) ? s.Date : DateTime.Today);
+                (DateTime.TryParse(selected?.StartDateUtc, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.AssumeUniversal | System.Globalization.DateTimeStyles.AdjustToUniversal, out DateTime s) ? s.Date : DateTime.Today);
 
             // A meet that is already shared keeps its stored program and start date, so both
             // fields are locked; a new one is editable.

@@ -154,11 +154,38 @@ public class BeaconUtilitiesTests : IDisposable
     }
 
     [Fact]
-    public async Task DiagnosticsOfAnUnpairedBeaconShowTheRefusalOnTheStatusLine()
+    public async Task DiagnosticsShowRefusalsAndUnsupportedReportsOnTheStatusLineOneLoadAtATime()
     {
-        using var dialog = new BeaconDiagnosticsDialog(new UtilityBeacon("beacon-" + Guid.NewGuid().ToString("N"), "Gym", "127.0.0.1", ""));
-        await dialog.RefreshAsync();
-        Assert.Equal("Pair this Companion with the Beacon first.", Private.Field<Label>(dialog, "status").Text);
+        using (var unpaired = new BeaconDiagnosticsDialog(new UtilityBeacon("beacon-" + Guid.NewGuid().ToString("N"), "Gym", "127.0.0.1", "")))
+        {
+            await unpaired.RefreshAsync();
+            Assert.Equal("Pair this Companion with the Beacon first.", Private.Field<Label>(unpaired, "status").Text);
+        }
+
+        // A Refresh while a load is pending starts no second load.
+        var pending = new TaskCompletionSource<JsonElement>();
+        int loads = 0;
+        using var dialog = new BeaconDiagnosticsDialog(new UtilityBeacon("beacon-gym1", "Gym", "127.0.0.1", ""), (_, _) => { loads++; return pending.Task; });
+        var first = dialog.RefreshAsync();
+        _ = dialog.RefreshAsync();
+        Assert.Equal(1, loads);
+        pending.SetResult(JsonDocument.Parse("{\"schemaVersion\":2}").RootElement);
+        await first;
+        Assert.Equal("Unsupported diagnostics format. Update Companion.", Private.Field<Label>(dialog, "status").Text);
+    }
+
+    [Fact]
+    public void AssignOverSshStopsBeforeTheBeaconWhenTheServerHasNoIdentity()
+    {
+        using var server = new LoopbackServer();
+        MainFormHarness.Run(server, async _ =>
+        {
+            using var dialog = new BeaconServerDialog("127.0.0.1", server.Port, "Live", discoverOnShow: false);
+            Private.Field<ComboBox>(dialog, "beacons").Text = "127.0.0.1";
+            Private.Field<TextBox>(dialog, "password").Text = "beacon-admin";
+            await (Task)Private.Call(typeof(BeaconServerDialog), dialog, "AssignAsync")!;
+            Assert.Equal("Setup stopped: Run PelneNo Beacon Setup Update on the scoring server first.", Private.Field<Label>(dialog, "status").Text);
+        });
     }
 
     [Fact]

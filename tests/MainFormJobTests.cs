@@ -468,6 +468,37 @@ public class MainJobMenuTests
     }
 
     [Fact]
+    public void MeetSummaryShowsTheCatalogStartDateOnAPcBehindUtc()
+    {
+        using var server = new LoopbackServer();
+        server.Json("meetlist_v1", """{"ok":true,"meets":[{"meetId":"12","meetName":"Spring","startDateUtc":"2025-03-14T00:00:00Z"}]}""");
+        string? zone = Environment.GetEnvironmentVariable("TZ");
+        Environment.SetEnvironmentVariable("TZ", "America/New_York");
+        TimeZoneInfo.ClearCachedData();
+        try
+        {
+            MainFormHarness.Run(server, async form =>
+            {
+                Assert.True(await form.ConnectAsync());
+                form.Set("selectedServerIdentity", Guid.NewGuid());
+                var shown = new List<DateTime>();
+                using (MainFormHarness.Dismiss([], DialogResult.Cancel, dialog =>
+                {
+                    dialog.Controls.OfType<ComboBox>().First().SelectedIndex = 0;
+                    shown.Add(dialog.Controls.OfType<DateTimePicker>().Single().Value);
+                }))
+                    await form.CallAsync("OpenMeetSummaryAsync");
+                Assert.Equal(new DateTime(2025, 3, 14), shown[0].Date);
+            });
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("TZ", zone);
+            TimeZoneInfo.ClearCachedData();
+        }
+    }
+
+    [Fact]
     public void AboutNamesTheVersion()
     {
         using var server = new LoopbackServer();
