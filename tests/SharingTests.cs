@@ -138,15 +138,15 @@ sealed class BeaconStandIn : IDisposable
 /// </summary>
 public class SharingBeaconHistoryTests
 {
-    [Fact]
-    public async Task SharingCollectsUploadsWithTheKeyAndAddsTheLanAddressOnlyWhenChosen()
+    /// <summary>Runs body with a temp folder and a Beacon stand-in, credentials kept under that folder.</summary>
+    static async Task WithBeaconsAsync(Func<string, BeaconStandIn, Task> body)
     {
         string dir = SharingKit.TempDir(), saved = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(dir, "data"));
         try
         {
             using var beacons = new BeaconStandIn(Guid.NewGuid());
-            await ShareAsync(dir, beacons);
+            await body(dir, beacons);
         }
         finally
         {
@@ -156,35 +156,27 @@ public class SharingBeaconHistoryTests
     }
 
     [Fact]
-    public async Task AFailedReadEndsThePassOnTheStatusLineAndAMovedBeaconIsReadAtItsNewAddress()
-    {
-        string dir = SharingKit.TempDir(), saved = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(dir, "data"));
-        try
-        {
-            using var beacons = new BeaconStandIn(Guid.NewGuid());
-            var beacon = beacons.Pair("beacon-floor1");
-            // Nothing answers at the address the Beacon was first discovered at.
-            var found = beacon with { Address = "127.0.0.3" };
-            var uploads = new List<(string Auth, JsonElement Body)>();
-            using var sharing = new BeaconHistorySharing((_, _, _, _) => Task.FromResult(new Guid[0]), Path.Combine(dir, "beacon-history.bin"),
-                _ => Task.FromResult<IReadOnlyList<UtilityBeacon>>([found]), SharingKit.Uploads(uploads, _ => FakeHandler.Json("{\"status\":\"accepted\"}")));
-            sharing.Configure(true, SharingKit.Key);
-            await SharingKit.Until(() => !SharingKit.Busy(sharing));
-            Assert.StartsWith("Beacon History check interrupted (", sharing.Status);
+    public Task SharingCollectsUploadsWithTheKeyAndAddsTheLanAddressOnlyWhenChosen() => WithBeaconsAsync(ShareAsync);
 
-            found = beacon;
-            await (Task)Private.Call(typeof(BeaconHistorySharing), sharing, "CollectAsync")!;
-            Assert.Equal(new[] { "beacon-floor1 status", "beacon-floor1 diagnostics" }, beacons.Actions);
-            Assert.Single(uploads);
-            Assert.Equal("Sharing enabled.", sharing.Status);
-        }
-        finally
-        {
-            Environment.SetEnvironmentVariable("XDG_DATA_HOME", saved);
-            SharingKit.Remove(dir);
-        }
-    }
+    [Fact]
+    public Task AFailedReadEndsThePassOnTheStatusLineAndAMovedBeaconIsReadAtItsNewAddress() => WithBeaconsAsync(async (dir, beacons) =>
+    {
+        var beacon = beacons.Pair("beacon-floor1");
+        // Nothing answers at the address the Beacon was first discovered at.
+        var found = beacon with { Address = "127.0.0.3" };
+        var uploads = new List<(string Auth, JsonElement Body)>();
+        using var sharing = new BeaconHistorySharing((_, _, _, _) => Task.FromResult(new Guid[0]), Path.Combine(dir, "beacon-history.bin"),
+            _ => Task.FromResult<IReadOnlyList<UtilityBeacon>>([found]), SharingKit.Uploads(uploads, _ => FakeHandler.Json("{\"status\":\"accepted\"}")));
+        sharing.Configure(true, SharingKit.Key);
+        await SharingKit.Until(() => !SharingKit.Busy(sharing));
+        Assert.StartsWith("Beacon History check interrupted (", sharing.Status);
+
+        found = beacon;
+        await (Task)Private.Call(typeof(BeaconHistorySharing), sharing, "CollectAsync")!;
+        Assert.Equal(new[] { "beacon-floor1 status", "beacon-floor1 diagnostics" }, beacons.Actions);
+        Assert.Single(uploads);
+        Assert.Equal("Sharing enabled.", sharing.Status);
+    });
 
     static async Task ShareAsync(string dir, BeaconStandIn beacons)
     {
