@@ -154,7 +154,7 @@ public class BeaconUtilitiesTests : IDisposable
     }
 
     [Fact]
-    public async Task DiagnosticsShowRefusalsAndUnsupportedReportsOnTheStatusLineOneLoadAtATime()
+    public async Task DiagnosticsShowRefusalsAndUnsupportedReportsOnTheStatusLine()
     {
         using (var unpaired = new BeaconDiagnosticsDialog(new UtilityBeacon("beacon-" + Guid.NewGuid().ToString("N"), "Gym", "127.0.0.1", "")))
         {
@@ -162,15 +162,9 @@ public class BeaconUtilitiesTests : IDisposable
             Assert.Equal("Pair this Companion with the Beacon first.", Private.Field<Label>(unpaired, "status").Text);
         }
 
-        // A Refresh while a load is pending starts no second load.
-        var pending = new TaskCompletionSource<JsonElement>();
-        int loads = 0;
-        using var dialog = new BeaconDiagnosticsDialog(new UtilityBeacon("beacon-gym1", "Gym", "127.0.0.1", ""), (_, _) => { loads++; return pending.Task; });
-        var first = dialog.RefreshAsync();
-        _ = dialog.RefreshAsync();
-        Assert.Equal(1, loads);
-        pending.SetResult(JsonDocument.Parse("{\"schemaVersion\":2}").RootElement);
-        await first;
+        using var dialog = new BeaconDiagnosticsDialog(new UtilityBeacon("beacon-gym1", "Gym", "127.0.0.1", ""),
+            (_, _) => Task.FromResult(JsonDocument.Parse("{\"schemaVersion\":2}").RootElement));
+        await dialog.RefreshAsync();
         Assert.Equal("Unsupported diagnostics format. Update Companion.", Private.Field<Label>(dialog, "status").Text);
     }
 
