@@ -59,10 +59,10 @@ sealed class BeaconBluetoothTransport : IDisposable {
     internal async Task<JsonElement> SendAsync(string path, object value, CancellationToken cancellation) {
         // The gate is taken before the try, and the finally is what releases it.
         await gate.WaitAsync(cancellation);
-        using var request = CancellationTokenSource.CreateLinkedTokenSource(cancellation);
+        using var deadline = CancellationTokenSource.CreateLinkedTokenSource(cancellation);
         // The 90 second limit covers sending every chunk and reading the whole reply.
-        request.CancelAfter(TimeSpan.FromSeconds(90));
-        var token = request.Token;
+        deadline.CancelAfter(TimeSpan.FromSeconds(90));
+        var token = deadline.Token;
         var body = JsonSerializer.SerializeToUtf8Bytes(new { path, value });
         try {
         // Matches the largest reply total that is accepted.

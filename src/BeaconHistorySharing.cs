@@ -131,11 +131,11 @@ internal sealed class BeaconHistorySharing : IDisposable {
         // A server is linked only when the running assignment matches the display and environment
         // read from the diagnostics report and is not released. Otherwise the sample is built with
         // no server and no meets.
-        if (Guid.TryParse(BeaconHistorySample.Field(running, "serverId"), out Guid cloud) && cloud != Guid.Empty
+        if (Guid.TryParse(BeaconHistorySample.Field(running, "serverId"), out Guid serverId) && serverId != Guid.Empty
             && !string.IsNullOrEmpty(display) && display == BeaconHistorySample.Field(running, "displayId")
             && environment == BeaconHistorySample.Field(running, "scriptFolder")
             && (!running.TryGetProperty("released", out JsonElement released) || released.ValueKind != JsonValueKind.True))
-            server = cloud;
+            server = serverId;
         Guid[] meets = server is { } id ? await resolveMeets(id, environment, display, ct) : [];
         ct.ThrowIfCancellationRequested();
 

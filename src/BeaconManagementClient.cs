@@ -51,9 +51,9 @@ internal sealed class BeaconManagementClient : IDisposable
         if (credential is null) SaveCredential(new Credential(Guid.NewGuid().ToString("D"), Convert.ToBase64String(RandomNumberGenerator.GetBytes(32))));
         var identity = await PostAsync("/pairing-request", new { clientId = credential!.ClientId }, cancellation);
         if (identity.GetProperty("beaconId").GetString() != beacon.Id) throw new InvalidOperationException("Beacon identity changed. Search again.");
-        var startup = await PostAsync("/challenge", new { clientId = credential.ClientId }, cancellation);
+        var challenge = await PostAsync("/challenge", new { clientId = credential.ClientId }, cancellation);
         // A reachable Beacon may still refuse pairing while another code window is open.
-        if (startup.GetProperty("beaconId").GetString() != beacon.Id || !startup.GetProperty("pairingAvailable").GetBoolean()) throw new InvalidOperationException("Pairing is temporarily unavailable. Wait for the current code window to expire, then retry.");
+        if (challenge.GetProperty("beaconId").GetString() != beacon.Id || !challenge.GetProperty("pairingAvailable").GetBoolean()) throw new InvalidOperationException("Pairing is temporarily unavailable. Wait for the current code window to expire, then retry.");
     }
 
     private void SaveCredential(Credential value) {

@@ -204,7 +204,7 @@ internal sealed class BeaconServerDialog : Form
                     var beaconId = oldRoot.GetProperty("beaconId").GetString() ?? "";
                     // Kept so the readback can confirm the display assignment did not change.
                     displayId = oldRoot.GetProperty("displayId").GetString() ?? "";
-                    var oldServerId = oldRoot.TryGetProperty("serverId", out var oldSerId) ? oldSerId.GetString() ?? "" : "";
+                    var oldServerId = oldRoot.TryGetProperty("serverId", out var oldServerIdElement) ? oldServerIdElement.GetString() ?? "" : "";
                     // A missing or empty old serverId is allowed. A non-empty one must be a
                     // hyphenated GUID.
                     if (!Regex.IsMatch(beaconId, "^beacon-[a-zA-Z0-9_-]{1,64}$") ||

@@ -16,7 +16,7 @@ internal static class BeaconUtilitiesClient
             (source, targets, token) => DiscoverTargetsAsync(source, targets, 47777, token));
 
     internal static async Task<IReadOnlyList<UtilityBeacon>> DiscoverOnNetworksAsync(
-        IEnumerable<(IPAddress Local, IPAddress Network)> networks,
+        IEnumerable<(IPAddress Local, IPAddress Mask)> networks,
         Func<IPAddress, IPAddress, CancellationToken, Task<List<UtilityBeacon>>> probe,
         CancellationToken cancellation,
         Func<IPAddress, IReadOnlyList<IPAddress>, CancellationToken, Task<List<UtilityBeacon>>>? unicastFallback = null)
@@ -26,7 +26,7 @@ internal static class BeaconUtilitiesClient
         var probes = interfaces
             .SelectMany(n => new[]
             {
-                (Source: n.Local, Target: IPAddress.Parse(LocalNetworks.Broadcast(n.Local, n.Network))),
+                (Source: n.Local, Target: IPAddress.Parse(LocalNetworks.Broadcast(n.Local, n.Mask))),
                 (Source: n.Local, Target: IPAddress.Broadcast)
             })
             .Distinct()
@@ -40,7 +40,7 @@ internal static class BeaconUtilitiesClient
         if (found.Count == 0 && unicastFallback != null)
         {
             var fallbackNetworks = interfaces
-                .Select(i => (i.Local, Hosts: LocalNetworks.Hosts(i.Local, i.Network).Select(IPAddress.Parse).ToArray()))
+                .Select(i => (i.Local, Hosts: LocalNetworks.Hosts(i.Local, i.Mask).Select(IPAddress.Parse).ToArray()))
                 .Where(i => i.Hosts.Length > 0)
                 .ToArray();
             var fallbackResults = await Task.WhenAll(fallbackNetworks.Select(i =>

@@ -53,7 +53,7 @@ d
 
         public string current;
 
-        public ComboBox comp;
+        public ComboBox competition;
 
         public MainForm owner;
 
@@ -80,7 +80,7 @@ d
 
         internal void UpdateMeetFields()
         {
-            MeetCatalogItem? selected = comp.SelectedItem as MeetCatalogItem;
+            MeetCatalogItem? selected = competition.SelectedItem as MeetCatalogItem;
 
             SummaryMeet? existing = owner.meetSummary.Meets.FirstOrDefault(m => m.LocalId == selected?.MeetId);
 
@@ -136,8 +136,7 @@ d
 
                 if (share.Checked)
                 {
-                    var selectedItem = comp.SelectedItem;
-                    MeetCatalogItem? selected = selectedItem
+                    MeetCatalogItem? selected = competition.SelectedItem
                         as MeetCatalogItem;
 
                     // A new SummaryMeet is built only for a selected meet not yet shared;

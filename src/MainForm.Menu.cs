@@ -17,7 +17,7 @@ public partial class MainForm : Form
         IReadOnlyList<MeetCatalogItem> catalog = Array.Empty<MeetCatalogItem>();
         // The catalog is fetched only when a local venue id is set. A failed fetch leaves the list
         // empty, so the dialog still opens, and Save then asks for a competition.
-        if (LocalSummaryVenue().Item1 != Guid.Empty)
+        if (LocalSummaryVenue().Server != Guid.Empty)
         {
             try { catalog = await LoadMeetCatalogAsync(); }
             catch (Exception ex) when (ex is HttpRequestException or OperationCanceledException or JsonException or InvalidOperationException) { }
@@ -28,18 +28,18 @@ public partial class MainForm : Form
         Label label(string text, int top, int height) { var l = new Label { Text = text, Left = 18, Top = top, Width = 505, Height = height }; dialog.Controls.Add(l); return l; }
         label("Run on the ProScore server PC. Reports include display counts, score impressions, played animations and visible sponsor banners.", 46, 38);
         label("Competition to include", 91, 22);
-        var comp = new ComboBox { Left = 18, Top = 114, Width = 505, DropDownStyle = ComboBoxStyle.DropDownList };
-        comp.Items.AddRange(catalog.Cast<object>().ToArray());
+        var competition = new ComboBox { Left = 18, Top = 114, Width = 505, DropDownStyle = ComboBoxStyle.DropDownList };
+        competition.Items.AddRange(catalog.Cast<object>().ToArray());
         string? current = universalMeetSelection.Meets.FirstOrDefault()?.MeetId;
         // With no stored meet, or a stored meet that is missing from the catalog, nothing is
         // selected, and syncProgram disables the program box.
-        comp.SelectedItem = catalog.FirstOrDefault(m => m.MeetId == current);
+        competition.SelectedItem = catalog.FirstOrDefault(m => m.MeetId == current);
         label("Program                                      Competition start date", 153, 22);
         var program = new ComboBox { Left = 18, Top = 176, Width = 185, DropDownStyle = ComboBoxStyle.DropDownList }; program.Items.AddRange(["Women", "Men", "Both"]);
         var start = new DateTimePicker { Left = 222, Top = 176, Width = 180, Format = DateTimePickerFormat.Short };
         void syncProgram()
         {
-            var item = comp.SelectedItem as MeetCatalogItem;
+            var item = competition.SelectedItem as MeetCatalogItem;
             program.Enabled = item?.UsesMenWomen == true;
             // The program box applies only to catalog items that use Men/Women. Otherwise, or when
             // the item's Program is not one of the three options, it shows "Women".
@@ -48,7 +48,7 @@ public partial class MainForm : Form
             // kept. A missing or unparseable date falls back to today.
             start.Value = (item?.StartDateUtc != null && DateTime.TryParse(item.StartDateUtc, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.AssumeUniversal | System.Globalization.DateTimeStyles.AdjustToUniversal, out var date)) ? date.Date : DateTime.Today;
         }
-        comp.SelectedIndexChanged += (_, _) => syncProgram();
+        competition.SelectedIndexChanged += (_, _) => syncProgram();
         // SelectedItem was set before the handler was attached, so the initial state has to be
         // applied by hand.
         syncProgram();
@@ -93,7 +93,7 @@ public partial class MainForm : Form
                 MessageBox.Show(this, "Meet Summary sharing is off. This PC's installation key was cleared.", "Meet Summary", MessageBoxButtons.OK, MessageBoxIcon.Information);
                 return;
             }
-            if (comp.SelectedItem is not MeetCatalogItem item) { MessageBox.Show(this, "Choose a competition.", "Meet Summary", MessageBoxButtons.OK, MessageBoxIcon.Warning); return; }
+            if (competition.SelectedItem is not MeetCatalogItem item) { MessageBox.Show(this, "Choose a competition.", "Meet Summary", MessageBoxButtons.OK, MessageBoxIcon.Warning); return; }
             try
             {
                 // "is \"Men\" or \"Both\"" binds tighter than &&, so a disabled program box or any
@@ -110,7 +110,7 @@ public partial class MainForm : Form
                 MessageBox.Show(this, ex.Message, "Meet Summary", MessageBoxButtons.OK, MessageBoxIcon.Warning);
             }
         };
-        dialog.Controls.AddRange([comp, program, start, reuse, key, save, cancel]);
+        dialog.Controls.AddRange([competition, program, start, reuse, key, save, cancel]);
         dialog.AcceptButton = save;
         dialog.CancelButton = cancel;
         dialog.ShowDialog(this);

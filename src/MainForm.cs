@@ -169,10 +169,10 @@ public partial class MainForm : Form
 
     private void ConfigureBranding()
     {
-        string present = Application.ProductVersion.Split('-')[0];
-        Text = "pelneNo Companion " + present;
+        string version = Application.ProductVersion.Split('-')[0];
+        Text = "pelneNo Companion " + version;
         lblTitle.Visible = false;
-        lblVersion.Text = "Version " + present;
+        lblVersion.Text = "Version " + version;
         // Keep the build marker fixed in the low-right corner, even when the window is resized.
         lblVersion.Anchor = AnchorStyles.Right | AnchorStyles.Bottom;
         lblVersion.Location = new Point(ClientSize.Width - lblVersion.PreferredWidth - 14, ClientSize.Height - lblVersion.PreferredHeight - 10);

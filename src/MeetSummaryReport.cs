@@ -27,14 +27,14 @@ internal static class MeetSummaryReport
         bool today = Day(now.ToUnixTimeSeconds() / 60, zone) == day;
         // Receipts must be non-empty, because Max throws on an empty sequence. The peak starts as
         // the most distinct displays seen in any single minute.
-        int missed = receipts.GroupBy(r => r.Minute).Max(g => g.Select(r => r.Display).Distinct().Count());
+        int peak = receipts.GroupBy(r => r.Minute).Max(g => g.Select(r => r.Display).Distinct().Count());
         var rows = receipts.GroupBy(r => r.Minute).ToDictionary(g => g.Key, g => g.Select(r => r.Display).Distinct().ToArray());
         foreach (var pair in rows)
         {
             // Displays in two adjacent minutes are also counted together. If minute 100 has A,B
             // and minute 99 has B,C, the union is 3, which beats either minute's 2.
             if (rows.TryGetValue(pair.Key - 1, out Guid[]? older))
-                missed = Math.Max(missed, pair.Value.Union(older).Count());
+                peak = Math.Max(peak, pair.Value.Union(older).Count());
         }
 
         // Empty manual values are skipped, and a repeated value counts once.
@@ -75,12 +75,12 @@ internal static class MeetSummaryReport
             environment,
             server_reachable = reachable,
             active_displays = active,
-            peak_displays = missed,
+            peak_displays = peak,
             manual_activations = manual,
             is_final = false,
             displays = groups
         });
-        string result = System.Text.Json.JsonSerializer.Serialize(new { rows = receipts.Count, active, peak = missed, manual });
+        string result = System.Text.Json.JsonSerializer.Serialize(new { rows = receipts.Count, active, peak, manual });
         return (result, report);
     }
 }

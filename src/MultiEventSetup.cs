@@ -17,7 +17,7 @@ static class MultiEventSetup {
 				new System.Net.Http.FormUrlEncodedContent(new System.Collections.Generic.Dictionary<string, string> {
 					{"id", displayId}, {"name", name}, {"tab", "handset"}, {"preset", "standard"},
 					{"meetStatus", "0"}, {"boardType", boardType},
-					{"file", events.Length > 0 && !string.IsNullOrEmpty(events[0]) ? SportEvent.Scriptname(events[0]) : "floorboard_v1.nxscript"},
+					{"file", events.Length > 0 && !string.IsNullOrEmpty(events[0]) ? SportEvent.ScriptName(events[0]) : "floorboard_v1.nxscript"},
 					{"tableName", "<table_full_first_events_v2_"+(events.Length > 0 ? events[0] : "floor")+">"},
 					{"rankings", "true"}, {"rankingTitle", ""}, {"rankingTitleSecond", ""},
 					{"listLength", "10"}, {"subList", "years_all_v1.nxscript"}, {"awardsList", "medals_none_v1.nxscript"},

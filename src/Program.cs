@@ -12,9 +12,9 @@ static class Program {
 		string suffix = testFirstRun ? ".FirstRunTest" : "";
 		// Single-instance guard (per-mode, so a first-run Test instance and a normal instance can coexist):
 		// the second launch just signals the running one to surface itself and exits.
-		var name = @"Local\TorneVex.SingleInstance" + suffix;
+		var mutexName = @"Local\TorneVex.SingleInstance" + suffix;
 		var restoreEventName = @"Local\TorneVex.Restore" + suffix;
-		using (var mutex = new Mutex(true, name, out bool isFirst)) {
+		using (var mutex = new Mutex(true, mutexName, out bool isFirst)) {
 			if (!isFirst) {
 				SignalExistingInstance(restoreEventName);
 				return;
