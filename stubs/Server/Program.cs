@@ -106,8 +106,8 @@ sealed class Scoring(JsonElement data, string? receipts)
     static Reply Html(string text, int status = 200) => new(status, "text/html; charset=utf-8", Encoding.UTF8.GetBytes(
         "<!DOCTYPE html><html><head><meta charset=\"utf-8\">" + text + "</body></html>"));
     static readonly Reply NotFound = new(404, "text/plain", "Not found"u8.ToArray());
-    static string Enc(string value) => Convert.ToBase64String(Encoding.UTF8.GetBytes(value)).TrimEnd('=').Replace('+', '-').Replace('/', '_');
-    static string Dec(string? value)
+    static string EncodeText(string value) => Convert.ToBase64String(Encoding.UTF8.GetBytes(value)).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+    static string DecodeText(string? value)
     {
         var text = (value ?? "").Replace('-', '+').Replace('_', '/');
         try { return Encoding.UTF8.GetString(Convert.FromBase64String(text.PadRight(text.Length + (4 - text.Length % 4) % 4, '='))); }
@@ -115,7 +115,7 @@ sealed class Scoring(JsonElement data, string? receipts)
     }
     static string When(DateTimeOffset time) => time == default ? "" : time.ToString("yyyy-MM-dd HH:mm:ss'Z'");
     static bool Recent(DateTimeOffset time) => DateTimeOffset.UtcNow - time < Fresh;
-    static string E(string text) => WebUtility.HtmlEncode(text);
+    static string HtmlEncode(string text) => WebUtility.HtmlEncode(text);
 
     Reply Route(string method, string path, NameValueCollection q, byte[] body)
     {
@@ -170,7 +170,7 @@ sealed class Scoring(JsonElement data, string? receipts)
                     computers = devices.Values.Where(d => Recent(d.Seen)).Select(d => new { computerName = d.Computer, address = d.Ip }) } });
             case "deviceassignments_get_v1.nxscript":
                 var bindings = Opened(device).Select(id => new { deviceId = device, displayId = id, monitorDeviceName = "" }).ToList();
-                return Json(new { ok = true, found = bindings.Count > 0, encodedAssignments = bindings.Count > 0 ? Enc(JsonSerializer.Serialize(bindings)) : "" });
+                return Json(new { ok = true, found = bindings.Count > 0, encodedAssignments = bindings.Count > 0 ? EncodeText(JsonSerializer.Serialize(bindings)) : "" });
             case "meetlist_v1.nxscript":
                 return Json(new { ok = true, meets = data.GetProperty("meets") });
             case "displaymeetselection_get_v1.nxscript":
@@ -204,9 +204,9 @@ sealed class Scoring(JsonElement data, string? receipts)
             case "liveview_v1.nxscript":
                 if (display is null) return Html("<title>Live View</title></head><body>[Error] Unknown display.", 404);
                 display.LiveWanted = DateTimeOffset.UtcNow;
-                return Html($"<meta http-equiv=\"refresh\" content=\"2\"><title>Live View — {E(display.Name)}</title></head><body style=\"margin:0;background:#000;color:#fff\">" +
-                    (display.Frame is null ? $"<p>Waiting for a frame from {E(Dec(display.Active?.Computer))}…</p>"
-                        : $"<img style=\"width:100%\" alt=\"{E(display.Name)}\" src=\"liveview_frame_v1.nxscript?display={Uri.EscapeDataString(display.Id)}&amp;t={DateTime.UtcNow.Ticks}\">"));
+                return Html($"<meta http-equiv=\"refresh\" content=\"2\"><title>Live View — {HtmlEncode(display.Name)}</title></head><body style=\"margin:0;background:#000;color:#fff\">" +
+                    (display.Frame is null ? $"<p>Waiting for a frame from {HtmlEncode(DecodeText(display.Active?.Computer))}…</p>"
+                        : $"<img style=\"width:100%\" alt=\"{HtmlEncode(display.Name)}\" src=\"liveview_frame_v1.nxscript?display={Uri.EscapeDataString(display.Id)}&amp;t={DateTime.UtcNow.Ticks}\">"));
             case "liveview_requests_v1.nxscript":
                 return Json(new { ok = true, displays = displays.Values.Where(d => Recent(d.LiveWanted) && d.Active?.Device == device).Select(d => d.Id) });
             case "liveview_frame_v1.nxscript" when method == "POST":
@@ -260,7 +260,7 @@ sealed class Scoring(JsonElement data, string? receipts)
         if (!long.TryParse(q["expectedRevision"], out var expected) || expected != selection.Revision)
             return Json(new { ok = false, conflict = true, revision = selection.Revision, error = "The selection changed since it was loaded." });
         var catalog = data.GetProperty("meets").EnumerateArray().Select(m => m.GetProperty("meetId").GetString()).ToHashSet();
-        var meets = Enumerable.Range(1, int.Parse(q["meetCount"] ?? "0")).Select(i => (Id: q["meet" + i] ?? "", Name: Dec(q["name" + i]))).ToList();
+        var meets = Enumerable.Range(1, int.Parse(q["meetCount"] ?? "0")).Select(i => (Id: q["meet" + i] ?? "", Name: DecodeText(q["name" + i]))).ToList();
         if (meets.FirstOrDefault(m => !catalog.Contains(m.Id)) is { Id: not null } unknown)
             return Json(new { ok = false, conflict = false, error = "Unknown meet " + unknown.Id + "." });
         selection.Meets = meets;
@@ -276,8 +276,8 @@ sealed class Scoring(JsonElement data, string? receipts)
         string eventType = q["event"] ?? "", boardType = q["boardType"] ?? "";
         var script = boardType == "" ? eventType + "board_v1.nxscript" : Boards.FirstOrDefault(b => b.Type == boardType).Script;
         if (!Boards.Any(b => b.Script == script)) return Json(new { ok = false, error = "Unknown board type." }, 400);
-        var candidates = new[] { (Id: q["display"] ?? "", Name: Dec(q["name"]), Key: q["nameKey"] ?? "") }
-            .Concat(Enumerable.Range(2, 19).Select(n => (Id: q[$"candidate{n}Id"] ?? "", Name: Dec(q[$"candidate{n}Name"]), Key: q[$"candidate{n}Key"] ?? "")))
+        var candidates = new[] { (Id: q["display"] ?? "", Name: DecodeText(q["name"]), Key: q["nameKey"] ?? "") }
+            .Concat(Enumerable.Range(2, 19).Select(n => (Id: q[$"candidate{n}Id"] ?? "", Name: DecodeText(q[$"candidate{n}Name"]), Key: q[$"candidate{n}Key"] ?? "")))
             .ToList();
         if (candidates.Any(c => !System.Text.RegularExpressions.Regex.IsMatch(c.Id, @"\A[A-Za-z0-9_.-]{1,64}\z") && c.Id.Length > 0) ||
             candidates[0].Id.Length == 0 || candidates[0].Name.Trim().Length == 0)
@@ -291,10 +291,10 @@ sealed class Scoring(JsonElement data, string? receipts)
             // Nothing is reserved; the first free candidate is proposed for confirmation.
             var proposal = candidates.Skip(1).FirstOrDefault(Free);
             return proposal.Id is null ? Json(new { ok = false, error = "Every candidate name is already in use. Choose another name." })
-                : Json(new { ok = true, confirmationRequired = true, displayId = proposal.Id, displayName = Enc(proposal.Name) });
+                : Json(new { ok = true, confirmationRequired = true, displayId = proposal.Id, displayName = EncodeText(proposal.Name) });
         }
         displays[chosen.Id] = new Display { Id = chosen.Id, Name = chosen.Name, NameKey = chosen.Key, Event = eventType, Script = script };
-        return Json(new { ok = true, created = true, displayId = chosen.Id, displayName = Enc(chosen.Name) });
+        return Json(new { ok = true, created = true, displayId = chosen.Id, displayName = EncodeText(chosen.Name) });
     }
 
     Reply Acquire(Display? display, string device, NameValueCollection q)
@@ -349,19 +349,19 @@ sealed class Scoring(JsonElement data, string? receipts)
         if (q["display"] is not { } id) return Html($"<title>{board.Script} preview</title></head><body>{page}");
         // A Beacon shows the board of the event it is set to, whatever board the display was made with.
         if (!displays.TryGetValue(id, out var display) || display.Deleted || display.Script != board.Script && display.Active?.HostType != "beacon")
-            return Html($"<title>Scoreboard</title></head><body>[Error] Display {E(id)} does not use this board.", 404);
+            return Html($"<title>Scoreboard</title></head><body>[Error] Display {HtmlEncode(id)} does not use this board.", 404);
         // Every board load is a board heartbeat; a load under a session that is not the active one is
         // a duplicate scoreboard (multiple-computer warning).
         var now = DateTimeOffset.UtcNow;
         if (display.Active?.Id != q["session"] || display.Active?.Device != q["device"])
         {
             if (display.Active is not null) display.StrayBoardAt = now;
-            return Html($"<title>{E(display.Name)}</title></head><body>[Error] This display session is no longer active on this computer.", 409);
+            return Html($"<title>{HtmlEncode(display.Name)}</title></head><body>[Error] This display session is no longer active on this computer.", 409);
         }
         display.BoardAt = now;
         display.BoardValidated = true;
         display.Loads[now.ToUnixTimeSeconds() / 60] = display.Loads.GetValueOrDefault(now.ToUnixTimeSeconds() / 60) + 1;
-        return Html($"<title>{E(display.Name)}</title></head><body data-display=\"{E(display.Id)}\"><h1>{E(display.Name)}</h1>{page}");
+        return Html($"<title>{HtmlEncode(display.Name)}</title></head><body data-display=\"{HtmlEncode(display.Id)}\"><h1>{HtmlEncode(display.Name)}</h1>{page}");
     }
 
     Reply OperatorPage(string script, NameValueCollection q)
@@ -377,17 +377,17 @@ sealed class Scoring(JsonElement data, string? receipts)
                 case "retire": target.Retired = true; break;
             }
         var control = script == "controlpanel_v1.nxscript";
-        var rows = displays.Values.Select(d => $"<tr><td>{E(d.Id)}</td><td>{E(d.Name)}</td><td>{Type(d)}</td>" +
-            $"<td>{(d.Active is { } s ? E(Dec(s.Computer)) + " (" + s.HostType + ")" : "closed")}</td><td>{(Recent(d.BoardAt) ? "reporting" : "not reporting")}</td>" +
-            $"<td>{(d.Deleted ? "deleted" : d.Hidden ? "hidden" : "visible")}{(d.Beacon.Length > 0 ? " · Beacon " + E(d.Beacon) + (d.Retired ? " (retired)" : "") : "")}</td>" +
-            $"<td>{E(string.Join(" ", d.MeetSetup.Where(p => p.Key is "started" or "file").Select(p => p.Key + "=" + p.Value)))}</td>" +
+        var rows = displays.Values.Select(d => $"<tr><td>{HtmlEncode(d.Id)}</td><td>{HtmlEncode(d.Name)}</td><td>{Type(d)}</td>" +
+            $"<td>{(d.Active is { } s ? HtmlEncode(DecodeText(s.Computer)) + " (" + s.HostType + ")" : "closed")}</td><td>{(Recent(d.BoardAt) ? "reporting" : "not reporting")}</td>" +
+            $"<td>{(d.Deleted ? "deleted" : d.Hidden ? "hidden" : "visible")}{(d.Beacon.Length > 0 ? " · Beacon " + HtmlEncode(d.Beacon) + (d.Retired ? " (retired)" : "") : "")}</td>" +
+            $"<td>{HtmlEncode(string.Join(" ", d.MeetSetup.Where(p => p.Key is "started" or "file").Select(p => p.Key + "=" + p.Value)))}</td>" +
             (control ? string.Concat(new[] { "hide", "show", "delete", "restore", "retire" }.Select(a => $"<td><a href=\"?display={Uri.EscapeDataString(d.Id)}&amp;action={a}\">{a}</a></td>")) : "") + "</tr>");
-        return Html($"<title>{(control ? "Control Panel" : "Display Monitor")} — {E(computerName)}</title></head><body><h1>{(control ? "Control Panel" : "Display Monitor")}</h1>" +
+        return Html($"<title>{(control ? "Control Panel" : "Display Monitor")} — {HtmlEncode(computerName)}</title></head><body><h1>{(control ? "Control Panel" : "Display Monitor")}</h1>" +
             "<table><tr><th>Display</th><th>Name</th><th>Board</th><th>Session</th><th>Board</th><th>State</th><th>MultiEvent</th>" +
             (control ? "<th colspan=\"5\">Manage</th>" : "") + "</tr>" + string.Concat(rows) + "</table>" +
             (control ? "" : "<h2>Devices</h2><table><tr><th>Device</th><th>Computer</th><th>Address</th><th>Role</th><th>Host</th><th>Version</th><th>Last seen</th></tr>" +
-                string.Concat(devices.Select(p => $"<tr><td>{E(p.Key)}</td><td>{E(Dec(p.Value.Computer))}</td><td>{E(p.Value.Ip)}</td><td>{E(p.Value.Role)}</td>" +
-                    $"<td>{E(p.Value.HostType)}</td><td>{E(Dec(p.Value.Version))}</td><td>{When(p.Value.Seen)}{(Recent(p.Value.Seen) ? "" : " (offline)")}</td></tr>")) + "</table>"));
+                string.Concat(devices.Select(p => $"<tr><td>{HtmlEncode(p.Key)}</td><td>{HtmlEncode(DecodeText(p.Value.Computer))}</td><td>{HtmlEncode(p.Value.Ip)}</td><td>{HtmlEncode(p.Value.Role)}</td>" +
+                    $"<td>{HtmlEncode(p.Value.HostType)}</td><td>{HtmlEncode(DecodeText(p.Value.Version))}</td><td>{When(p.Value.Seen)}{(Recent(p.Value.Seen) ? "" : " (offline)")}</td></tr>")) + "</table>"));
     }
 
     /// <summary>
