@@ -36,13 +36,13 @@ static class DisplayScenario
         $$"""{"displayId":"{{id}}","displayName":"{{name}}","eventType":"floor","boardScript":"{{board}}"{{more}}}""";
 
     internal static string HeldBy(string device, string computer) =>
-        $$""","activeSession":{"active":true,"deviceId":"{{device}}","computerName":"{{MainJob.Shared(computer)}}","ipAddress":"10.0.0.9"},"companion":{"available":true,"liveViewAvailable":true}""";
+        $$""","activeSession":{"active":true,"deviceId":"{{device}}","computerName":"{{MainScenario.Shared(computer)}}","ipAddress":"10.0.0.9"},"companion":{"available":true,"liveViewAvailable":true}""";
 
     /// <summary>A server listing the displays with a configured universal selection, claims granted as S-{display}, and board pages present.</summary>
     internal static LoopbackServer Server(params string[] displays)
     {
         var server = new LoopbackServer();
-        server.Json("displayoperations_list_v1", MainJob.Displays(displays));
+        server.Json("displayoperations_list_v1", MainScenario.Displays(displays));
         server.Json("displaymeetselection_get_v1", Configured);
         server.Json("meetlist_v1", Catalog);
         server.Scripts["displaysession_acquire_v1"] = (request, _) => (200, "application/json", $$"""{"ok":true,"acquired":true,"sessionId":"S-{{request.QueryString["display"]}}"}""");
@@ -92,7 +92,7 @@ public class MainDisplayOpenTests
     [Fact]
     public void ClosedDisplayLastUsedElsewhereAsksBeforeTakingItsQueue()
     {
-        string lastUsed = $$""","lastUsed":{"found":true,"deviceId":"judges-pc","computerName":"{{MainJob.Shared("Judges PC")}}","openedAt":"10:02"}""";
+        string lastUsed = $$""","lastUsed":{"found":true,"deviceId":"judges-pc","computerName":"{{MainScenario.Shared("Judges PC")}}","openedAt":"10:02"}""";
         using var server = DisplayScenario.Server(DisplayScenario.Display("floor-a", "Floor A", "floorboard_v1.nxscript", lastUsed));
         server.Json("displaysession_acquire_v1", """{"ok":false,"error":"The server is closing this meet."}""");
         MainFormHarness.Run(server, async form =>
@@ -223,7 +223,7 @@ public class MainDisplayMeetSelectionTests
             Assert.Equal(2, seen.Count);
             string save = Assert.Single(server.Seen("displaymeetselection_save_v1"));
             Assert.Contains("?display=floor-a&expectedRevision=7&meetCount=1&sessionCount=1&", save);
-            Assert.Contains($"&meet1=M1&name1={MainJob.Shared("State Meet")}&session1={MainJob.Shared("Session 1")}", save);
+            Assert.Contains($"&meet1=M1&name1={MainScenario.Shared("State Meet")}&session1={MainScenario.Shared("Session 1")}", save);
             Assert.Contains("&device=" + form.Get<string>("deviceId") + "&", save);
         });
     }
@@ -233,7 +233,7 @@ public class MainDisplayMeetSelectionTests
     {
         int revision = 7;
         using var server = DisplayScenario.Server();
-        server.Scripts["displayoperations_list_v1"] = (_, _) => (200, "application/json", MainJob.Displays(DisplayScenario.Display("floor-a", "Floor A", "floorboard_v1.nxscript",
+        server.Scripts["displayoperations_list_v1"] = (_, _) => (200, "application/json", MainScenario.Displays(DisplayScenario.Display("floor-a", "Floor A", "floorboard_v1.nxscript",
             $$""","meetSelection":{"ok":true,"configured":true,"revision":{{revision}},"meets":[{"meetId":"M2"}],"sessions":[]}""")));
         server.Scripts["displaymeetselection_save_v1"] = (_, _) => { revision = 8; return (200, "application/json", """{"ok":false,"conflict":true}"""); };
         MainFormHarness.Run(server, async form =>
@@ -271,7 +271,7 @@ public class MainDisplayMeetSelectionTests
             await MainFormHarness.WaitUntil(() => form.Status().Contains("selection saved for all displays"));
             string save = Assert.Single(server.Seen("displaymeetselection_save_v1"));
             Assert.Contains("?display=universal&expectedRevision=0&meetCount=1&sessionCount=0&", save);
-            Assert.Contains($"&meet1=M1&name1={MainJob.Shared("State Meet")}", save);
+            Assert.Contains($"&meet1=M1&name1={MainScenario.Shared("State Meet")}", save);
             Assert.Equal(("Open Selected", true), (open.Text, open.Enabled));
             Assert.Equal("M1", Assert.IsType<MeetCatalogItem>(first.SelectedItem).MeetId);
         });
@@ -464,7 +464,7 @@ public class MainDisplayRuleTests
     [Fact]
     public void StatusAndOpenabilityFollowWhoHoldsTheSession()
     {
-        string judges = MainJob.Shared("Judges PC");
+        string judges = MainScenario.Shared("Judges PC");
         Assert.True(Held("pc-2").IsOpenOnAnotherDevice("pc-1"));
         Assert.False(Held("PC-1").IsOpenOnAnotherDevice("pc-1"));
         Assert.False(Held(" ").IsOpenOnAnotherDevice("pc-1"));

@@ -2,7 +2,7 @@ using System.Windows.Forms;
 
 namespace TorneVex.Tests;
 
-static class MainJob
+static class MainScenario
 {
     internal static string Display(string id, string name, string eventType = "vault", int order = 0, bool hidden = false, bool deleted = false, bool beacon = false) =>
         $$"""{"displayId":"{{id}}","displayName":"{{name}}","eventType":"{{eventType}}","olympicOrder":{{order}},"hidden":{{(hidden ? "true" : "false")}},"deleted":{{(deleted ? "true" : "false")}},"isBeaconOnly":{{(beacon ? "true" : "false")}}}""";
@@ -18,7 +18,7 @@ static class MainJob
 }
 
 [Collection("MainForm")]
-public class MainJobStartTests
+public class MainFormStartTests
 {
     [Fact]
     public void FirstRunTestUsesAThrowawayDeviceIdAndSavesNothing()
@@ -69,7 +69,7 @@ public class MainJobStartTests
 }
 
 [Collection("MainForm")]
-public class MainJobSearchTests
+public class MainFormSearchTests
 {
     [Fact]
     public void ProbeFindsTheServerAndPickingItFillsAddressAndPort()
@@ -126,13 +126,13 @@ public class MainJobSearchTests
 }
 
 [Collection("MainForm")]
-public class MainJobConnectTests
+public class MainFormConnectTests
 {
     [Fact]
     public void ConnectRegistersTheDeviceStartsTheHeartbeatAndLoadsTheDisplays()
     {
         using var server = new LoopbackServer();
-        server.Json("displayoperations_list_v1", MainJob.Displays(MainJob.Display("vault-a", "Vault A"), MainJob.Display("beam-a", "Beam A", "beam", 3)));
+        server.Json("displayoperations_list_v1", MainScenario.Displays(MainScenario.Display("vault-a", "Vault A"), MainScenario.Display("beam-a", "Beam A", "beam", 3)));
         MainFormHarness.Run(server, async form =>
         {
             Assert.True(await form.ConnectAsync());
@@ -145,7 +145,7 @@ public class MainJobConnectTests
             Assert.Contains("device=" + form.Get<string>("deviceId"), register);
             Assert.Single(server.Seen("deviceheartbeat_v1"));
             Assert.True(form.Get<System.Windows.Forms.Timer>("deviceHeartbeatTimer").Enabled);
-            Assert.Equal(["Vault A", "Beam A"], MainJob.ListedNames(form));
+            Assert.Equal(["Vault A", "Beam A"], MainScenario.ListedNames(form));
         });
     }
 
@@ -199,7 +199,7 @@ public class MainJobConnectTests
 }
 
 [Collection("MainForm")]
-public class MainJobReconnectTests
+public class MainFormReconnectTests
 {
     [Fact]
     public void TwoHeartbeatFailuresInARowStartReconnecting()
@@ -215,11 +215,11 @@ public class MainJobReconnectTests
                 server.Json("deviceheartbeat_v1", """{"ok":true}""", status);
                 await form.CallAsync("SendDeviceHeartbeatAsync");
             }
-            Assert.Equal("Connection: Connected", MainJob.TrayText(form));
+            Assert.Equal("Connection: Connected", MainScenario.TrayText(form));
             Assert.False(reconnect.Enabled);
             await form.CallAsync("SendDeviceHeartbeatAsync");
             Assert.Equal("● Reconnecting", form.Get<Label>("lblConnectionStatus").Text);
-            Assert.Equal("Connection: Reconnecting", MainJob.TrayText(form));
+            Assert.Equal("Connection: Reconnecting", MainScenario.TrayText(form));
             Assert.True(reconnect.Enabled);
             Assert.Equal(5000, reconnect.Interval);
             Assert.False(form.Get<System.Windows.Forms.Timer>("deviceHeartbeatTimer").Enabled);
@@ -270,7 +270,7 @@ public class MainJobReconnectTests
 }
 
 [Collection("MainForm")]
-public class MainJobRoleTests
+public class MainFormRoleTests
 {
     [Fact]
     public void ChangingTheRoleSavesItAndRegistersAgain()
@@ -308,27 +308,27 @@ public class MainJobRoleTests
 }
 
 [Collection("MainForm")]
-public class MainJobDisplayListTests
+public class MainFormDisplayListTests
 {
     [Fact]
     public void TheListShowsVisibleDisplaysInOrderWithTabCountsAndFollowsTheHeartbeat()
     {
         using var server = new LoopbackServer();
-        server.Json("displayoperations_list_v1", MainJob.Displays(
-            MainJob.Display("beam", "Beam", "beam", 3), MainJob.Display("v10", "Vault 10", order: 1), MainJob.Display("v2", "Vault 2", order: 1),
-            MainJob.Display("fx", "Floor", "floor", 4, hidden: true), MainJob.Display("ub-old", "Bars Old", "bars", 2, deleted: true),
-            MainJob.Display("ub", "Bars", "bars", 2), MainJob.Display("bcn", "Beacon Floor", "floor", 4, beacon: true)));
+        server.Json("displayoperations_list_v1", MainScenario.Displays(
+            MainScenario.Display("beam", "Beam", "beam", 3), MainScenario.Display("v10", "Vault 10", order: 1), MainScenario.Display("v2", "Vault 2", order: 1),
+            MainScenario.Display("fx", "Floor", "floor", 4, hidden: true), MainScenario.Display("ub-old", "Bars Old", "bars", 2, deleted: true),
+            MainScenario.Display("ub", "Bars", "bars", 2), MainScenario.Display("bcn", "Beacon Floor", "floor", 4, beacon: true)));
         MainFormHarness.Run(server, async form =>
         {
             Assert.True(await form.ConnectAsync());
-            Assert.Equal(["Vault 2", "Vault 10", "Bars", "Beam"], MainJob.ListedNames(form));
+            Assert.Equal(["Vault 2", "Vault 10", "Bars", "Beam"], MainScenario.ListedNames(form));
             Assert.Equal("Companion Displays (4)", form.Get<TabPage>("companionDisplaysTab").Text);
             Assert.Equal("Beacon Displays (1)", form.Get<TabPage>("beaconDisplaysTab").Text);
             Assert.Contains(form.Get<TabPage>("beaconDisplaysTab"), form.Get<TabControl>("configuredDisplayTabs").TabPages.Cast<TabPage>());
 
-            server.Json("displayoperations_list_v1", MainJob.Displays(MainJob.Display("beam", "Beam", "beam", 3)));
+            server.Json("displayoperations_list_v1", MainScenario.Displays(MainScenario.Display("beam", "Beam", "beam", 3)));
             Private.Call(typeof(MainForm), form, "DeviceHeartbeatTimer_Tick", null, EventArgs.Empty);
-            await MainFormHarness.WaitUntil(() => MainJob.ListedNames(form).Length == 1);
+            await MainFormHarness.WaitUntil(() => MainScenario.ListedNames(form).Length == 1);
             Assert.Equal("Companion Displays (1)", form.Get<TabPage>("companionDisplaysTab").Text);
             Assert.DoesNotContain(form.Get<TabPage>("beaconDisplaysTab"), form.Get<TabControl>("configuredDisplayTabs").TabPages.Cast<TabPage>());
         });
@@ -338,19 +338,19 @@ public class MainJobDisplayListTests
     public void AFailedRefreshNamesItsStageKeepsTheListAndReportsRecovery()
     {
         using var server = new LoopbackServer();
-        server.Json("displayoperations_list_v1", MainJob.Displays(MainJob.Display("v1", "Vault 1")));
+        server.Json("displayoperations_list_v1", MainScenario.Displays(MainScenario.Display("v1", "Vault 1")));
         MainFormHarness.Run(server, async form =>
         {
             Assert.True(await form.ConnectAsync());
-            server.Json("displayoperations_list_v1", MainJob.Displays());
+            server.Json("displayoperations_list_v1", MainScenario.Displays());
             server.Json("displaymeetselection_get_v1", """{"ok":false}""");
             await form.CallAsync("RefreshDisplayAssignmentsAsync", false);
             Assert.Equal("Status: Display refresh failed during shared meet selection (displaymeetselection_get_v1.nxscript): The server did not return the universal meet selection.", form.Status());
-            Assert.Equal(["Vault 1"], MainJob.ListedNames(form));
+            Assert.Equal(["Vault 1"], MainScenario.ListedNames(form));
             server.Json("displaymeetselection_get_v1", """{"ok":true}""");
             await form.CallAsync("RefreshDisplayAssignmentsAsync", false);
             Assert.Equal("Status: Display list refreshed. The earlier problem has cleared.", form.Status());
-            Assert.Empty(MainJob.ListedNames(form));
+            Assert.Empty(MainScenario.ListedNames(form));
         });
     }
 
@@ -373,7 +373,7 @@ public class MainJobDisplayListTests
 }
 
 [Collection("MainForm")]
-public class MainJobAddDisplayTests
+public class MainFormAddDisplayTests
 {
     static Task<object?> Create(MainForm form, string eventType, string name, string boardType = "") =>
         form.CallAsync("CreateDisplayDefinitionAsync", eventType, name, boardType, null);
@@ -382,13 +382,13 @@ public class MainJobAddDisplayTests
     public void AddsAWomensDisplayNamedWithoutItsEvent()
     {
         using var server = new LoopbackServer();
-        server.Json("displaydefinition_save_v1", $$"""{"ok":true,"displayId":"vault-session-a","displayName":"{{MainJob.Shared("Session A")}}"}""");
+        server.Json("displaydefinition_save_v1", $$"""{"ok":true,"displayId":"vault-session-a","displayName":"{{MainScenario.Shared("Session A")}}"}""");
         MainFormHarness.Run(server, async form =>
         {
             Assert.True(await form.ConnectAsync());
             Assert.Equal("vault-session-a", await Create(form, "vault", "Vault - Session A"));
             var request = Assert.Single(server.Seen("displaydefinition_save_v1"));
-            Assert.Contains("?mode=create&display=vault-session-a&event=vault&name=" + MainJob.Shared("Session A") + "&nameKey=session-a&candidate2Id=vault-session-a-2&", request);
+            Assert.Contains("?mode=create&display=vault-session-a&event=vault&name=" + MainScenario.Shared("Session A") + "&nameKey=session-a&candidate2Id=vault-session-a-2&", request);
             Assert.DoesNotContain("boardType=", request);
             Assert.Equal("Status: Created Vault — Session A", form.Status());
         });
@@ -399,8 +399,8 @@ public class MainJobAddDisplayTests
     {
         using var server = new LoopbackServer();
         server.Scripts["displaydefinition_save_v1"] = (request, _) => request.QueryString["confirmRename"] == "1"
-            ? (200, "application/json", $$"""{"ok":true,"displayId":"{{request.QueryString["confirmedDisplay"]}}","displayName":"{{MainJob.Shared("Session A (2)")}}"}""")
-            : (200, "application/json", $$"""{"ok":true,"confirmationRequired":true,"displayId":"vault-session-a-2","displayName":"{{MainJob.Shared("Session A (2)")}}"}""");
+            ? (200, "application/json", $$"""{"ok":true,"displayId":"{{request.QueryString["confirmedDisplay"]}}","displayName":"{{MainScenario.Shared("Session A (2)")}}"}""")
+            : (200, "application/json", $$"""{"ok":true,"confirmationRequired":true,"displayId":"vault-session-a-2","displayName":"{{MainScenario.Shared("Session A (2)")}}"}""");
         MainFormHarness.Run(server, async form =>
         {
             Assert.True(await form.ConnectAsync());
@@ -438,7 +438,7 @@ public class MainJobAddDisplayTests
 }
 
 [Collection("MainForm")]
-public class MainJobMenuTests
+public class MainFormMenuTests
 {
     static ToolStripMenuItem MenuItem(MainForm form, string prefix) =>
         form.MainMenuStrip.Items.OfType<ToolStripMenuItem>().First(item => item.Text.StartsWith(prefix, StringComparison.Ordinal));
@@ -514,7 +514,7 @@ public class MainJobMenuTests
 }
 
 [Collection("MainForm")]
-public class MainJobTrayTests
+public class MainFormTrayTests
 {
     [Fact]
     public void ClosingHidesToTheTrayAndDontShowAgainSilencesTheNotice()
@@ -557,7 +557,7 @@ public class MainJobTrayTests
     public void TrayMenuFollowsConnectionSelectionAndRole()
     {
         using var server = new LoopbackServer();
-        server.Json("displayoperations_list_v1", MainJob.Displays(MainJob.Display("v1", "Vault 1")));
+        server.Json("displayoperations_list_v1", MainScenario.Displays(MainScenario.Display("v1", "Vault 1")));
         MainFormHarness.Run(server, async form =>
         {
             var items = form.Get<NotifyIcon>("trayIcon").ContextMenuStrip.Items.OfType<ToolStripMenuItem>();
@@ -566,7 +566,7 @@ public class MainJobTrayTests
             var openMonitor = form.Get<ToolStripMenuItem>("trayOpenMonitorItem");
             Assert.False(openSelected.Enabled);
             Assert.True(await form.ConnectAsync());
-            Assert.Equal("Connection: Connected", MainJob.TrayText(form));
+            Assert.Equal("Connection: Connected", MainScenario.TrayText(form));
             Assert.True(openSelected.Enabled);
             Assert.False(openMonitor.Enabled);
             form.Get<ComboBox>("cmbOperatingRole").SelectedIndex = (int)CompanionRole.ServerControlPc;
